@@ -202,7 +202,7 @@ public partial class MainWindow : Form {
 
     async void StartPlugin() {
         // An empty folder, or a window that is closing, means the interface is never started.
-        string cacheFolder = closingWindow ? "" : manager.Config.Folder;
+        string cacheFolder = closingWindow ? "" : Path.Combine(Util.Root, "data", "interface-cache");
         if (cacheFolder.Length == 0) return;
         await Task.Delay(30);
         try { await InitializePlugin(cacheFolder); }
@@ -559,7 +559,7 @@ public partial class MainWindow : Form {
         string id=Util.Str(data,"id","");
         if(action=="job.pause") manager.Pause(id);
         else if(action=="job.resume") manager.Resume(id);
-        else if(action=="job.remove"){ bool keep=Util.Bool(data,"keep"); if(keep||Yes("从列表删除","舰队将保留已下载的文件。中止并删除的文件不能恢复。"))manager.Forget(id,keep); }
+        else if(action=="job.remove"){ bool keep=Util.Bool(data,"keep"); if(keep||Yes("从列表删除","舰队将保留已下载的文件。中止并删除的文件不能恢复。"))manager.Forget(id,!keep); }
         else if(action=="job.open"){ Download job=JobById(id); if(job!=null && Util.Str(data,"target","file")=="folder")OpenJobFolder(job); else PluginOpenFile(id); }
         else if(action=="job.actions"){
             Download job=JobById(id);

@@ -46,7 +46,7 @@ namespace ZalbeTra
             }
         }
 
-        sealed class BatchDialog
+        sealed class BatchForm
         {
             public Form form; public TextBox urls; public ComboBox kind, height; public TextBox folder; public CheckBox categorize; public Button start; public MainWindow owner;
             public void KindChanged(object s, EventArgs e) { height.Enabled = kind.SelectedIndex == 1; }
@@ -85,7 +85,7 @@ namespace ZalbeTra
             }
         }
 
-        async Task InitializePlugin(string cache, string library)
+        async Task BuildView(string cache, string library)
         {
             // Returns at once when a view already exists, so repeated loads never create a second
             // one.
@@ -104,6 +104,7 @@ namespace ZalbeTra
             // form has torn the view down.
             sendPlugin = delegate(string json) { if (!pluginView.IsDisposed) view.GetMethod("Send").Invoke(pluginView, new object[] { json }); };
             view.GetEvent("Message").AddEventHandler(pluginView, new Action<string>(PluginMessage));
+            view.GetEvent("Message").AddEventHandler(pluginView, new Action<string>(HandlePluginMessage));
             view.GetEvent("FileDropped").AddEventHandler(pluginView, new Action<string>(PluginTorrentDrop));
             // The plugin view covers the form, so the built-in surfaces are hidden rather than
             // removed.
@@ -113,13 +114,24 @@ namespace ZalbeTra
             await (Task)view.GetMethod("Initialize").Invoke(pluginView, new object[] { cache });
         }
 
+        /// <summary>
+        /// Reached by name from InitializePlugin. A load that fails before the view is awaited
+        /// throws here, so StartPlugin reports it.
+        /// </summary>
+        bool BuildPluginView(string cache, string library)
+        {
+            Task build = BuildView(cache, library);
+            if (build.IsFaulted) build.GetAwaiter().GetResult();
+            return true;
+        }
+
         async void LoadPlugin()
         {
             try
             {
                 // Falls back to the default cache folder under the application root when no cache
                 // path was stored earlier.
-                await InitializePlugin(interfaceCache ?? Path.Combine(Util.Root, "data", "interface-cache"), interfaceLibrary);
+                await BuildView(interfaceCache ?? Path.Combine(Util.Root, "data", "interface-cache"), interfaceLibrary);
             }
             catch (Exception error) { if (IsDisposed) return; if (pluginView != null) pluginView.Visible = false; var failure = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Padding = new Padding(24), ForeColor = Muted, Text = "下载界面未能启动。\n请重新运行新版安装器，并确认已安装 Microsoft Edge WebView2。\n\n" + Util.SafeError(error.GetBaseException().Message) }; Controls.Add(failure); failure.BringToFront(); }
         }

@@ -15,6 +15,10 @@ namespace ZalbeTra
 {
   public partial class MainWindow : Form
     {
+        /// <summary>
+        /// Field order must match the native margins structure exactly; sequential layout keeps it when
+        /// marshalled.
+        /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         private struct GlassMargins
         {
@@ -173,8 +177,8 @@ namespace ZalbeTra
         private Control pluginView;
         private Action<string> sendPlugin;
         private bool pluginReady, pluginBusy;
-        private string editorToken, editorFolder, batchFolder;
-        private IDictionary<string, object> editorInput;
+        private string editorToken = "", editorFolder, batchFolder;
+        private Dictionary<string, object> editorInput;
         private System.Threading.CancellationTokenSource playlistCancel;
         private PlaylistCatalog playlistCatalog;
         private string playlistSource;
