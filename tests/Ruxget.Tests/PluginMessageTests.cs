@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ZalbeTra.Tests {
+public class PluginMessageTests {
+    // A window on a temporary root whose page messages are captured instead of sent to a view.
+    sealed class Page : IDisposable {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "ruxget-plugin-" + Guid.NewGuid().ToString("N"));
+        public readonly Manager Manager;
+        public readonly MainWindow Window;
+        public readonly List<IDictionary<string, object>> Sent = new List<IDictionary<string, object>>();
+        public Page() {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            // The manager reads its component list; these tests never start a download.
+            Directory.CreateDirectory(Root);
+            File.WriteAllText(Path.Combine(Root, "components.json"), "{\"components\":[{\"name\":\"aria2c.exe\",\"bytes\":1,\"sha256\":\"" + new string('0', 64) + "\",\"bundled\":true}]}");
+            Manager = new Manager(Root);
+            Window = new MainWindow(Manager, false);
+            Set("pluginReady", true);
+            Set("sendPlugin", new Action<string>(json => Sent.Add(Util.Json().Deserialize<Dictionary<string, object>>(json))));
+        }
+        void Set(string name, object value) { typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Window, value); }
+        // Sends one page message and pumps the UI queue until the handler's async work is done.
+        public void Post(string handler, object message, Func<bool> done = null) {
+            typeof(MainWindow).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Window, new object[] { Util.Json().Serialize(message) });
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed < TimeSpan.FromSeconds(10) && !(done == null ? !Busy : done())) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+        bool Busy { get { return (bool)typeof(MainWindow).GetField("pluginBusy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Window); } }
+        public IDictionary<string, object> Last(string key, string value) { return Sent.LastOrDefault(m => Util.Str(m, key) == value); }
+        public string Notice() { var n = Last("type", "notice"); return n == null ? null : Util.Str(n, "text"); }
+        public Download Job(string id) { return Manager.Snapshot().FirstOrDefault(j => j.Id == id); }
+        public void Dispose() {
+            Window.Dispose(); Manager.Dispose();
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+
+    // Nothing listens on port 1, so the tasks stay on this machine.
+    const string Link = "http://127.0.0.1:1/file.bin";
+
+    [Fact]
+    public void ReadyPushesRowsAndAddNeedsTheEditorsToken() {
+        MainWindowTests.Sta(() => { using (var page = new Page()) {
+            string first = page.Manager.Add(Link, page.Root, false).Id;
+            page.Post("HandlePluginMessage", new { command = "ready" });
+            var rows = (System.Collections.ArrayList)page.Last("type", "state")["rows"];
+            Assert.Equal(first, Util.Str((IDictionary<string, object>)rows[0], "Id"));
+
+            page.Post("HandlePluginMessage", new { command = "new", url = Link + "?2" });
+            string token = Util.Str((IDictionary<string, object>)page.Last("type", "editor")["editor"], "token");
+            page.Post("HandlePluginMessage", new { command = "add", token = "stale", kind = "file", url = Link + "?2", height = 1080, categorize = false });
+            Assert.Equal("这个确认窗口已过期，请重新添加", page.Notice());
+            Assert.Single(page.Manager.Snapshot());
+            page.Post("HandlePluginMessage", new { command = "add", token = token, kind = "file", url = Link + "?2", height = 1080, categorize = false });
+            Assert.Equal("已添加到下载队列", page.Notice());
+            Assert.Contains(page.Manager.Snapshot(), j => j.Url == Link + "?2");
+        } });
+    }
+
+    [Fact]
+    public void TaskCommandsActOnTheNamedTasks() {
+        MainWindowTests.Sta(() => { using (var page = new Page()) {
+            string a = page.Manager.Add(Link + "?a", page.Root, false).Id, b = page.Manager.Add(Link + "?b", page.Root, false).Id;
+            page.Post("HandlePluginMessage", new { command = "pause", ids = new[] { a } });
+            Assert.Equal("已暂停", page.Job(a).Status);
+            Assert.NotEqual("已暂停", page.Job(b).Status);
+            // Forget must say whether files go too.
+            page.Post("HandlePluginMessage", new { command = "forget", ids = new[] { a } });
+            Assert.Equal("请先确认是否删除文件", page.Notice());
+            Assert.NotNull(page.Job(a));
+            page.Post("HandlePluginMessage", new { command = "forget", ids = new[] { a }, deleteFiles = false });
+            Assert.Null(page.Job(a));
+            Assert.Equal("已删除任务，文件已保留", page.Notice());
+            page.Post("PluginMessage", new { action = "job.pause", id = b }, () => page.Job(b).Status == "已暂停");
+            Assert.Equal("已暂停", page.Job(b).Status);
+        } });
+    }
+
+    [Fact]
+    public void SettingsWithABadProxyAreNotApplied() {
+        MainWindowTests.Sta(() => { using (var page = new Page()) {
+            int before = page.Manager.Config.MaxConcurrent;
+            page.Post("HandlePluginMessage", new { command = "settingsSave", config = new { MaxConcurrent = before + 4, Proxy = "ftp://127.0.0.1:21", Theme = "dark" } });
+            Assert.StartsWith("代理地址无效", page.Notice());
+            Assert.Equal(before, page.Manager.Config.MaxConcurrent);
+            Assert.Equal("", page.Manager.Config.Proxy);
+        } });
+    }
+
+    [Fact]
+    public void BrowserAddsQuietLinksAndReportsStatus() {
+        MainWindowTests.Sta(() => { using (var page = new Page()) {
+            // A link that is not quiet goes to the confirm dialog instead.
+            Assert.Null(page.Window.AcceptAdd(new Dictionary<string, object> { { "action", "add" }, { "url", Link }, { "kind", "file" } }));
+            Assert.Empty(page.Manager.Snapshot());
+            var reply = Util.Json().Deserialize<Dictionary<string, object>>(Util.Json().Serialize(page.Window.AcceptAdd(new Dictionary<string, object> { { "action", "add" }, { "url", Link }, { "kind", "file" }, { "quiet", "true" } })));
+            Assert.Equal(true, reply["ok"]);
+            Assert.Equal("added", reply["stage"]);
+            string id = Util.Str(reply, "id");
+            Assert.Equal(Link, page.Job(id).Url);
+            var status = Util.Json().Deserialize<Dictionary<string, object>>(Util.Json().Serialize(page.Window.BrowserStatus(new Dictionary<string, object>())));
+            Assert.Equal(true, status["running"]);
+            Assert.Contains(((System.Collections.ArrayList)status["jobs"]).Cast<IDictionary<string, object>>(), j => Util.Str(j, "id") == id && Util.Str(j, "state") == "active");
+        } });
+    }
+
+    [Fact]
+    public void NativeHostAnswersFromDiskWithoutTheProgram() {
+        string folder = Path.Combine(Path.GetTempPath(), "ruxget-native-" + Guid.NewGuid().ToString("N")), origin = "chrome-extension://" + new string('a', 32) + "/";
+        try {
+            Directory.CreateDirectory(Path.Combine(folder, "data"));
+            File.Copy(typeof(Manager).Assembly.Location, Path.Combine(folder, "Ruxget.exe"));
+            File.WriteAllText(Path.Combine(folder, "native-host.json"), Util.Json().Serialize(new { allowed_origins = new[] { origin } }));
+            File.WriteAllText(Path.Combine(folder, "data", "tasks.json"), Util.Json().Serialize(new[] {
+                new Download { Id = "0123456789abcdef", Title = "running", Status = "下载中", Progress = 40, Url = Link },
+                new Download { Id = "fedcba9876543210", Title = "done", Status = "已完成", Progress = 100, Url = Link }
+            }));
+            var status = Native(folder, origin, new { action = "status", ids = new[] { "fedcba9876543210" } });
+            Assert.Equal(false, status["running"]);
+            var jobs = ((System.Collections.ArrayList)status["jobs"]).Cast<IDictionary<string, object>>().ToArray();
+            Assert.Equal("done", Util.Str(jobs.Single(), "state"));
+            var open = Native(folder, origin, new { action = "open", id = "0123456789abcdef" });
+            Assert.Equal(false, open["ok"]);
+            Assert.Equal("文件还没下载完成", open["error"]);
+        } finally { Directory.Delete(folder, true); }
+    }
+
+    // Runs the copied program as Chrome starts a native host: one length-prefixed frame each way.
+    static Dictionary<string, object> Native(string folder, string origin, object request) {
+        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "Ruxget.exe") + "\" " + origin) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = folder };
+        using (var process = Process.Start(start)) {
+            byte[] body = Encoding.UTF8.GetBytes(Util.Json().Serialize(request));
+            var input = process.StandardInput.BaseStream;
+            input.Write(BitConverter.GetBytes(body.Length), 0, 4); input.Write(body, 0, body.Length); input.Flush();
+            byte[] reply = BrowserBridge.ReadFrame(process.StandardOutput.BaseStream);
+            Assert.True(process.WaitForExit(20000));
+            return Util.Json().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(reply));
+        }
+    }
+}
+}
