@@ -393,7 +393,11 @@ public partial class MainWindow : Form {
         CheckBounds(form);
         using (var image = new Bitmap(form.Width, form.Height)) {
             // The whole window, including its frame, is drawn to the bitmap at its current size.
-            form.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
+            // Mono's DrawToBitmap paints the form without its controls, so there the part of the
+            // shown window that is on the screen is copied from it.
+            Rectangle shown = Rectangle.Intersect(form.Bounds, Screen.FromControl(form).Bounds);
+            if (Type.GetType("Mono.Runtime") != null) { if (!shown.IsEmpty) using (var g = Graphics.FromImage(image)) g.CopyFromScreen(shown.Location, new Point(shown.X - form.Left, shown.Y - form.Top), shown.Size); }
+            else form.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
             image.Save(file);
         }
     }

@@ -69,14 +69,14 @@ static class Util {
   }
   /// <summary>
   /// Empty means direct and "system" follows the system; anything else must be a bare
-  /// http/https/socks5 address with a host.
+  /// http/https address with a host (aria2 takes no other proxy).
   /// </summary>
   public static void CheckProxy(string proxy){
     string text=(proxy??"").Trim();
     if(text.Length==0||text.Equals("system",StringComparison.OrdinalIgnoreCase))return;
     Uri uri;
-    if(!Uri.TryCreate(text,UriKind.Absolute,out uri)||!new[]{"http","https","socks5"}.Contains(uri.Scheme)||string.IsNullOrEmpty(uri.Host)||uri.AbsolutePath!="/"||uri.Query.Length>0||uri.Fragment.Length>0)
-      throw new Exception("代理地址无效，请填写 http://主机:端口 或 socks5://主机:端口；填 system 跟随系统，留空直连");
+    if(!Uri.TryCreate(text,UriKind.Absolute,out uri)||!new[]{"http","https"}.Contains(uri.Scheme)||string.IsNullOrEmpty(uri.Host)||uri.AbsolutePath!="/"||uri.Query.Length>0||uri.Fragment.Length>0)
+      throw new Exception("代理地址无效，请填写 http://主机:端口；填 system 跟随系统，留空直连");
   }
   public static string SettingsText(string fileText){
     string text=(fileText??"").TrimStart('\uFEFF');

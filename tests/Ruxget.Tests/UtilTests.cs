@@ -20,8 +20,8 @@ public class UtilTests {
     Util.Url("ftp://h/f"); Util.Url("magnet:?xt=urn:btih:" + new string('a', 40));
     foreach (var bad in new[] { "", "h/f.zip", "file:///tmp/x", "javascript:alert(1)", "http://u:p@h/f", "magnet:xt", "http://h/" + new string('a', 16384) })
       Assert.StartsWith("链接无效", Assert.Throws<Exception>(() => Util.Url(bad)).Message);
-    foreach (var good in new[] { "", "system", "http://127.0.0.1:8080", "https://p:443/", "socks5://h:1080" }) Util.CheckProxy(good);
-    foreach (var bad in new[] { "127.0.0.1:8080", "ftp://h:21", "http://h:1/path", "http://h:1/?a=1", "socks4://h:1" })
+    foreach (var good in new[] { "", "system", "http://127.0.0.1:8080", "https://p:443/" }) Util.CheckProxy(good);
+    foreach (var bad in new[] { "127.0.0.1:8080", "ftp://h:21", "http://h:1/path", "http://h:1/?a=1", "socks5://h:1" })
       Assert.StartsWith("代理地址无效", Assert.Throws<Exception>(() => Util.CheckProxy(bad)).Message);
   }
 
