@@ -324,6 +324,8 @@ public partial class MainWindow : Form {
             // The BT upload cap cannot go below 16 KiB/s.
             var upload = new NumericUpDown { Left = 310, Top = 252, Width = 120, Minimum = 16, Maximum = 8192, Value = manager.Config.BtUploadKiB };
             f.Controls.Add(upload);
+            // The labels on these rows stretch to the right edge; the number boxes stay in front.
+            connections.BringToFront(); rate.BringToFront(); upload.BringToFront();
             var categorize = new CheckBox { Left = 24, Top = 302, Width = 522, Height = 28, Text = "新任务默认按类型放入子文件夹", Checked = manager.Config.AutoCategorize };
             f.Controls.Add(categorize);
             f.Controls.Add(new Label { Left = 24, Top = 342, Width = 522, Height = 62, ForeColor = Muted, Text = "BT 上传上限保存后生效；适当分享数据有助于节点互传。\n其他限速用于新开始或继续的任务，实际速度取决于资源与线路。" });

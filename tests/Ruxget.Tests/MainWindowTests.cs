@@ -141,6 +141,39 @@ public class MainWindowTests {
         });
     }
 
+    // The framed layout (PreparePluginLayout) keeps window.json; its resize handling needs user32,
+    // which Mono lacks, so the window is never shown here and the close-time save is called directly.
+    [Fact]
+    public void WindowSizeIsSavedAndRestoredAtTheNextStart() {
+        Sta(() => {
+            string root = Path.Combine(Path.GetTempPath(), "ruxget-layout-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            File.WriteAllText(Path.Combine(root, "components.json"), "{\"components\":[{\"name\":\"aria2c.exe\",\"bytes\":1,\"sha256\":\"" + new string('0', 64) + "\",\"bundled\":true}]}");
+            try {
+                var manager = new Manager(root);
+                using (var first = new MainWindow(manager, false)) {
+                    first.PreparePluginLayout();
+                    first.ClientSize = new System.Drawing.Size(801, 533);
+                    typeof(MainWindow).GetField("lastNormalClient", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(first, first.ClientSize);
+                    typeof(MainWindow).GetMethod("SaveWindowLayout", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(first, null);
+                }
+                var saved = Util.Json().Deserialize<WindowLayout>(File.ReadAllText(Path.Combine(root, "data", "window.json")));
+                Assert.Equal(801, saved.Width);
+                using (var next = new MainWindow(manager, false)) {
+                    next.PreparePluginLayout();
+                    Assert.Equal(new System.Drawing.Size(801, 533), next.ClientSize);
+                }
+                // A layout out of range is passed over for the default size.
+                File.WriteAllText(Path.Combine(root, "data", "window.json"), "{\"Width\":50,\"Height\":533,\"Dpi\":96}");
+                using (var odd = new MainWindow(manager, false)) {
+                    odd.PreparePluginLayout();
+                    Assert.NotEqual(50, odd.ClientSize.Width);
+                }
+                manager.Dispose();
+            } finally { Directory.Delete(root, true); }
+        });
+    }
+
     // Chrome starts Ruxget.exe with the extension's origin and speaks length-prefixed JSON frames.
     static string Native(string folder, string origin, string json) {
         var run = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "Ruxget.exe") + "\" " + origin) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
