@@ -17,10 +17,10 @@ namespace ZalbeTra {
 static class DownloadService {
   /// <summary>
   /// A playlist becomes a catalog, a single video gives null; the probe only uses yt-dlp, which
-  /// must already be prepared.
+  /// is fetched on first need.
   /// </summary>
   public static PlaylistCatalog ProbePlaylist(string urlOrPath) {
-    if (!new ComponentStore(Util.Root).Ready("yt-dlp.exe")) throw new Exception("视频组件尚未准备，请先在「视频组件」中准备，或直接添加视频任务");
+    new ComponentStore(Util.Root).Ensure(new[] { "yt-dlp.exe" }, null, null, CancellationToken.None);
     return Catalog(Util.Root, urlOrPath, CancellationToken.None);
   }
   // The last path segment of a link, or the file name of a path; "" when there is none.

@@ -388,7 +388,7 @@ public partial class MainWindow : Form {
             CheckBounds(child);
         }
     }
-    static void CaptureWindow(Form form, string file) {
+    internal static void CaptureWindow(Form form, string file) {
         // Pending layout and paint messages are processed first, so the bounds check and the
         // capture see the final layout.
         Application.DoEvents();

@@ -122,6 +122,8 @@ namespace ZalbeTra
         {
             Task build = BuildView(cache, library);
             if (build.IsFaulted) build.GetAwaiter().GetResult();
+            // A failure after that (the browser engine itself) is reported when it comes.
+            build.ContinueWith(t => manager.ReportUI("WebView 加载", t.Exception.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted);
             return true;
         }
 

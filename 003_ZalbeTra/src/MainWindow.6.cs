@@ -23,6 +23,8 @@ namespace ZalbeTra {
       if(json.Length>3*1024*1024) throw new Exception("操作内容过长");
       var raw = Util.Json().Deserialize<Dictionary<string, object>>(json); if(raw==null) return;
       command=Util.Str(raw,"command","");
+      // The page's "action" messages reach PluginMessage through the same event.
+      if(command.Length==0) return;
       id=Util.Str(raw,"id","");
       // "ready" is handled before the closing check so a reloaded page always gets fresh state;
       // clearing thumbsSent and setting thumbsVersion to -1 forces every thumbnail to be sent

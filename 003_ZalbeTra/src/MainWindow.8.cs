@@ -102,7 +102,7 @@ namespace ZalbeTra {
       details.Controls.Add(detailLocations); details.Controls.Add(segmentHint); details.Controls.Add(inlineMap); details.Controls.Add(values); details.Controls.Add(detailError); details.Controls.Add(head);
 
       status = new Label { Dock = DockStyle.Fill, ForeColor = Muted, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(16, 0, 0, 0) };
-      defaultFolder = new Label { Dock = DockStyle.Right, Width = 460, ForeColor = Blue, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 16, 0), Cursor = Cursors.Hand, Text = "默认保存到：" + manager.Config.Folder };
+      defaultFolder = new Label { Dock = DockStyle.Right, Width = 460, ForeColor = Blue, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 16, 0), Cursor = Cursors.Hand };
       defaultFolder.Click += ChangeFolderClicked;
       segmentTip.SetToolTip(defaultFolder, "点击更改默认保存文件夹");
       var bar = new Panel { Dock = DockStyle.Bottom, Height = 30, BackColor = Wash };
@@ -149,7 +149,7 @@ namespace ZalbeTra {
       Shown += RestoreMode; Shown += PluginStart;
       // Preview neither answers the browser nor runs the scheduler, so no download starts.
       if (!preview) Shown += ListenBrowser;
-      if (manager.RecoveryNotice != null) Shown += StartupReports;
+      if (!preview && manager.RecoveryNotice != null) Shown += StartupReports;
       Shown += delegate { StartUpdateChecks(); if (!preview) timer.Start(); };
       UpdateTrayText();
       RefreshJobs();
@@ -173,16 +173,8 @@ namespace ZalbeTra {
     }
     int Ui(int px) { return (int)Math.Round(px * CurrentAutoScaleDimensions.Width / 96f); }
     static void Rounded(Graphics g, Color fill, Rectangle r, int radius) {
-      int d = Math.Min(radius * 2, Math.Min(r.Width, r.Height));
       if (r.Width <= 0 || r.Height <= 0) return;
-      using (var brush = new SolidBrush(fill)) {
-        if (d <= 1) { g.FillRectangle(brush, r); return; }
-        using (var path = new GraphicsPath()) {
-          path.AddArc(r.Left, r.Top, d, d, 180, 90); path.AddArc(r.Right - d, r.Top, d, d, 270, 90);
-          path.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90); path.AddArc(r.Left, r.Bottom - d, d, d, 90, 90);
-          path.CloseFigure(); g.FillPath(brush, path);
-        }
-      }
+      using (var brush = new SolidBrush(fill)) using (var path = SetupWindow.Round(r, radius)) g.FillPath(brush, path);
     }
     // "···" sits on the title line at the right, where the percent below ends; the action button is left of it.
     Rectangle RowMoreBounds(Rectangle cell) { return new Rectangle(cell.Right - Ui(52), cell.Top + Ui(14), Ui(34), Ui(28)); }
@@ -250,6 +242,8 @@ namespace ZalbeTra {
         navigation[pair[0]].Text = pair[1] + (count > 0 ? "  " + count : "");
         navigation[pair[0]].BackColor = pair[1] == filter ? Line : Wash;
       }
+      // The settings dialogs change the folder too.
+      defaultFolder.Text = "默认保存到：" + manager.Config.Folder;
       empty.Text = all.Count == 0 ? "还没有下载任务\n把链接粘贴到上方，或点击「新建下载」" : "这个分类里没有任务";
       empty.Visible = rows.Length == 0; grid.Visible = rows.Length > 0;
       UpdateButtons(); UpdateDetails(); UpdateMini();
@@ -397,7 +391,6 @@ namespace ZalbeTra {
       Directory.CreateDirectory(folder);
       manager.Config.Folder = folder;
       manager.Save();
-      defaultFolder.Text = "默认保存到：" + folder;
     }
 
     // The wait cursor shows while a batch add holds the UI thread.

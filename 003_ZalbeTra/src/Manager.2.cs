@@ -19,9 +19,8 @@ public partial class Manager {
   public Download AddAudio(string url, string folder, bool categorize) { return Queue(Media("audio", url, folder, categorize, "")); }
   public Download AddMediaTracks(string url, bool audio, bool subtitles, string folder, bool categorize, string title) { var job = Media("tracks", url, folder, categorize, title); job.Audio = audio; job.Subtitles = subtitles; return Queue(job); }
   public int AddPlaylist(PlaylistEntry[] chosen, string kind, string folder, int height, bool categorize) { return AddEntries(chosen, kind, folder, height, categorize).Count; }
-  // collect puts the entries into a folder named after the playlist.
   public List<Download> AddCollection(PlaylistCatalog catalog, PlaylistEntry[] chosen, string folder, string kind, bool categorize, bool collect) {
-    return AddEntries(chosen, kind, collect ? Path.Combine(folder, Util.Name(catalog.Title)) : folder, Config.VideoHeight, categorize);
+    return AddEntries(chosen, kind, folder, Config.VideoHeight, categorize);
   }
   List<Download> AddEntries(PlaylistEntry[] chosen, string kind, string folder, int height, bool categorize) {
     var added = new List<Download>();

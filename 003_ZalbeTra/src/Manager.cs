@@ -181,7 +181,8 @@ namespace ZalbeTra {
         var job = FindJob(id);
         lock (gate) { if (!Pausable.Contains(job.Status)) throw new Exception("这个任务现在不能暂停"); if (Running.Contains(job.Status)) job.Status = "正在暂停"; }
         Halt(job);
-        lock (gate) { job.Status = "已暂停"; job.Speed = ""; job.Stage = ""; }
+        // A run that ended while it was being stopped keeps its result.
+        lock (gate) if (job.Status != "已完成" && job.Status != "失败") { job.Status = "已暂停"; job.Speed = ""; job.Stage = ""; }
         SaveTasks();
       }
     }
@@ -224,9 +225,9 @@ namespace ZalbeTra {
         if (job.BtFiles != null && job.BtFiles.Length > 0) files.Add(Path.Combine(folder, job.BtFiles[0].Path.Split('/')[0]) + ".aria2");
         return files.ToArray();
       }
-      if (string.IsNullOrEmpty(job.File) && IsMedia(job)) return new string[0];
-      string file = string.IsNullOrEmpty(job.File) ? Path.Combine(folder, job.Title) : job.File;
-      return new[] { file, file + (IsMedia(job) ? ".part" : ".aria2") };
+      // Until the engine names its file, a file of that name in the folder may be the user's own.
+      if (string.IsNullOrEmpty(job.File)) return new string[0];
+      return new[] { job.File, job.File + (IsMedia(job) ? ".part" : ".aria2") };
     }
     // A finished or paused task moves with its files; its folder keeps the type subfolder.
     public void Relocate(string id, string destination) {
@@ -234,6 +235,7 @@ namespace ZalbeTra {
         var job = FindJob(id); string[] files; string from, to;
         lock (gate) {
           if (job.Status != "已完成" && job.Status != "已暂停") throw new Exception("只能移动已完成或已暂停的任务");
+          if (string.IsNullOrWhiteSpace(destination)) throw new Exception("请选择新的保存位置");
           files = TaskFiles(job); from = Util.OutputFolder(job, null);
           var moved = job.Copy(); moved.Destination = destination; to = Util.OutputFolder(moved, null);
         }
@@ -322,13 +324,28 @@ namespace ZalbeTra {
         // the download gets a new name.
         string path = Path.Combine(dir, name);
         bool own = File.Exists(path + ".aria2") || job.Transfer != null && job.Transfer.Completed > 0;
+        // aria2 does not report response headers, so the file's version is asked for here; data of
+        // another version is not continued, and a version that cannot be read keeps the data.
+        string etag, modified; bool known = Version(job, proxy, out etag, out modified);
+        bool changed = known && TransferData.HasVersion(job) && (etag != job.ETag || modified != job.Modified);
+        if (known) lock (gate) { job.ETag = etag; job.Modified = modified; }
         // A server known to refuse ranges makes the retry start over ("可能需要重新下载").
-        if (own && job.Transfer != null && job.Transfer.Resume == false) { File.Delete(path); File.Delete(path + ".aria2"); own = false; }
+        if (own && (changed || job.Transfer != null && job.Transfer.Resume == false)) { File.Delete(path); File.Delete(path + ".aria2"); own = false; }
         if (own) options["continue"] = "true";
         lock (gate) { if (own) continued.Add(job.Id); else continued.Remove(job.Id); }
         gid = (string)AriaCall("aria2.addUri", new[] { job.Url }, options); stage = "正在连接";
       }
       lock (gate) { job.Gid = gid; job.Status = "下载中"; job.Stage = stage; job.Error = null; job.Speed = ""; btSeen.Remove(job.Id); }
+    }
+    static bool Version(Download job, string proxy, out string etag, out string modified) {
+      etag = modified = null;
+      try {
+        var request = (HttpWebRequest)WebRequest.Create(job.Url);
+        request.Method = "HEAD"; request.Timeout = 5000; request.Proxy = proxy.Length > 0 ? new WebProxy(proxy) : null;
+        if (!string.IsNullOrEmpty(job.NetdiskCookie)) request.Headers["Cookie"] = Netdisk.Cookie(job);
+        using (var response = request.GetResponse()) { etag = response.Headers["ETag"]; modified = response.Headers["Last-Modified"]; }
+        return true;
+      } catch (Exception) { return false; }
     }
     // Reads one aria2 task; true when its status changed.
     bool Poll(Download job) {

@@ -30,11 +30,14 @@ namespace ZalbeTra {
           running = new Mutex(true, @"Local\" + Util.PipeName, out first);
           // A second start only brings the running window forward.
           if (!first) {
-            using (var pipe = new NamedPipeClientStream(".", Util.PipeName, PipeDirection.InOut)) {
-              pipe.Connect(3000);
-              BrowserBridge.WriteFrame(pipe, Encoding.UTF8.GetBytes("{\"action\":\"show\"}"));
-              BrowserBridge.ReadFrame(pipe);
-            }
+            // A first instance that is still starting does not listen yet; its window comes up anyway.
+            try {
+              using (var pipe = new NamedPipeClientStream(".", Util.PipeName, PipeDirection.InOut)) {
+                pipe.Connect(3000);
+                BrowserBridge.WriteFrame(pipe, Encoding.UTF8.GetBytes("{\"action\":\"show\"}"));
+                BrowserBridge.ReadFrame(pipe);
+              }
+            } catch (TimeoutException) { }
             return 0;
           }
           // A downloaded update is installed before the program starts; setup restarts it with
@@ -54,8 +57,6 @@ namespace ZalbeTra {
               Application.Run(window);
             }
           }
-          // The window disposes the manager on a normal close; preview closes leave it to us.
-          if (review != null) manager.Dispose();
         }
         return 0;
       } catch (Exception e) {

@@ -27,7 +27,8 @@ static class SavedFile {
   }
   static string Missing(string file){
     if(string.IsNullOrEmpty(file))return "还没有可打开的文件";
-    return File.Exists(file)?null:"文件已不存在，可能已被移动或删除";
+    // A torrent of several files is saved as a folder.
+    return File.Exists(file)||Directory.Exists(file)?null:"文件已不存在，可能已被移动或删除";
   }
   static string Shell(string target,string arguments){
     try{

@@ -34,7 +34,6 @@ public class MainWindowTests {
         }
         public T Get<T>(string field) { return (T)typeof(MainWindow).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Window); }
         public void Call(string method, params object[] args) { typeof(MainWindow).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Window, args); }
-        public void Click(string handler) { Call(handler, null, EventArgs.Empty); }
         public string[] Rows() { return Get<DataGridView>("grid").Rows.Cast<DataGridViewRow>().Select(r => ((Download)r.Tag).Title).ToArray(); }
         public Download Job(string id) { return Manager.Snapshot().FirstOrDefault(j => j.Id == id); }
         public void Dispose() {
@@ -105,13 +104,13 @@ public class MainWindowTests {
                 start.Call("SelectTask", Paused.Id);
                 Assert.True(start.Get<Button>("resume").Enabled);
                 Assert.False(start.Get<Button>("pause").Enabled);
-                start.Click("ResumeClicked");
+                start.Get<Button>("resume").PerformClick();
                 Assert.Equal("等待下载", start.Job(Paused.Id).Status);
                 // The refreshed row keeps the selection and now offers pause.
                 Assert.True(start.Get<Button>("pause").Enabled);
-                start.Click("PauseClicked");
+                start.Get<Button>("pause").PerformClick();
                 Assert.Equal("已暂停", start.Job(Paused.Id).Status);
-                start.Click("RemoveClicked");
+                start.Get<Button>("forget").PerformClick();
                 Assert.Null(start.Job(Paused.Id));
                 Assert.Equal(new[] { "failed.mp4", "done.iso" }, start.Rows());
                 Assert.NotNull(start.Job(Done.Id));

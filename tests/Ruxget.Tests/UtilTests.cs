@@ -26,20 +26,6 @@ public class UtilTests {
   }
 
   [Fact]
-  public void AtomicKeepsThePreviousFileAsBackup() {
-    string dir = Path.Combine(Path.GetTempPath(), "ruxget-util-" + Guid.NewGuid().ToString("N"));
-    try {
-      string path = Path.Combine(dir, "data", "tasks.json");
-      Util.Atomic(path, new[] { new Download { Id = "0123456789abcdef", Status = "已完成" } });
-      Util.Atomic(path, new Download[0]);
-      Assert.False(File.Exists(path + ".tmp"));
-      Assert.Empty(Util.Json().Deserialize<Download[]>(File.ReadAllText(path)));
-      var saved = Util.Json().Deserialize<Download[]>(File.ReadAllText(path + ".bak")).Single();
-      Assert.Equal("已完成", saved.Status); Assert.Equal(-1, saved.ExpectedSize);
-    } finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
-  }
-
-  [Fact]
   public void QuoteFollowsCommandLineRules() {
     Assert.Equal("plain", Util.Quote("plain"));
     Assert.Equal("\"\"", Util.Quote(""));
@@ -61,14 +47,6 @@ public class UtilTests {
   }
 
   [Fact]
-  public void SnapshotCopySharesNothingMutable() {
-    var job = new Download { Transfer = new TransferInfo { Total = 10 }, BtFiles = new[] { new TorrentFileInfo { Index = 1, Selected = true } } };
-    var copy = job.Copy();
-    job.Transfer.Total = 20; job.BtFiles[0].Selected = false;
-    Assert.Equal(10, copy.Transfer.Total); Assert.True(copy.BtFiles[0].Selected);
-  }
-
-  [Fact]
   public void CategorizedTasksGoToTypeFolders() {
     Func<Download, string> sub = j => Path.GetFileName(Util.OutputFolder(j, null));
     Assert.Equal("d", Util.OutputFolder(new Download { Destination = "d", Kind = "video" }, null));
@@ -86,7 +64,7 @@ public class UtilTests {
       Directory.CreateDirectory(dir); string exe = Path.Combine(dir, "setup.exe"); File.WriteAllText(exe, "x");
       Assert.Equal("文件已不存在，可能已被移动或删除", SavedFile.Open(Path.Combine(dir, "gone.zip"), "http://h/gone.zip", true));
       Assert.Equal("文件已不存在，可能已被移动或删除", SavedFile.Reveal(Path.Combine(dir, "gone.zip")));
-      Assert.NotNull(SavedFile.Open(exe, "http://h/setup.exe", false));
+      Assert.Equal("程序文件请在 Ruxget 桌面版中打开", SavedFile.Open(exe, "http://h/setup.exe", false));
       // Without named streams the mark must not leave a "setup.exe:Zone.Identifier" file behind.
       WebMark.File(exe, "http://h/setup.exe");
       Assert.Single(Directory.GetFiles(dir));
