@@ -550,7 +550,7 @@ public partial class MainWindow : Form {
             PluginSend(new { type="batch.actions", ids=ids, groups=groups, counts=counts }); return;
         }
         if (action == "completion.action") {
-            PluginCompletionAction(Util.Str(data, "id", ""), data["action"]); return;
+            PluginCompletionAction(Util.Str(data, "id", ""), data["choice"]); return;
         }
         if (action == "append.massive") { MassiveDialog(); return; }
         // The remaining per-task actions are ignored while an editor is open or a batch is
@@ -566,9 +566,12 @@ public partial class MainWindow : Form {
             if(job!=null)PluginSend(new{type="job.actions",id=id,pause=CanPause(job),resume=CanResume(job),forget=CanForget(job) || CanPause(job) || job.Status=="正在暂停",open=File.Exists(Util.OutputFolder(job,null)),menu=true});
         }
         else if(action=="job.relocate") {
+            // Selected acts on the grid's selection, so the task the page names is selected first.
+            SelectTask(id);
             Selected(delegate(Download job){ TorrentForm.Relocate(manager,job.Id,Util.Str(data,"destination",""),false); },RelocationTarget);
         }
         else if(action=="job.priority") {
+            SelectTask(id);
             Selected(delegate(Download job){ manager.QueuePriority(job.Id,Util.Bool(data,"high")); },j=>Active(j)||j.Status=="排队中");
         }
     }

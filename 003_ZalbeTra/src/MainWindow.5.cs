@@ -122,18 +122,20 @@ namespace ZalbeTra
         {
             Task build = BuildView(cache, library);
             if (build.IsFaulted) build.GetAwaiter().GetResult();
-            // A failure after that (the browser engine itself) is reported when it comes.
+            // A failure after that (the browser engine itself) is reported when it comes, and
+            // LoadPlugin's catch shows it in place of the empty view.
             build.ContinueWith(t => manager.ReportUI("WebView 加载", t.Exception.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted);
+            LoadPlugin(build);
             return true;
         }
 
-        async void LoadPlugin()
+        async void LoadPlugin(Task build = null)
         {
             try
             {
                 // Falls back to the default cache folder under the application root when no cache
                 // path was stored earlier.
-                await BuildView(interfaceCache ?? Path.Combine(Util.Root, "data", "interface-cache"), interfaceLibrary);
+                await (build ?? BuildView(interfaceCache ?? Path.Combine(Util.Root, "data", "interface-cache"), interfaceLibrary));
             }
             catch (Exception error) { if (IsDisposed) return; if (pluginView != null) pluginView.Visible = false; var failure = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Padding = new Padding(24), ForeColor = Muted, Text = "下载界面未能启动。\n请重新运行新版安装器，并确认已安装 Microsoft Edge WebView2。\n\n" + Util.SafeError(error.GetBaseException().Message) }; Controls.Add(failure); failure.BringToFront(); }
         }
