@@ -17,10 +17,11 @@ public class PluginMessageTests {
         public readonly Manager Manager;
         public readonly MainWindow Window;
         public readonly List<IDictionary<string, object>> Sent = new List<IDictionary<string, object>>();
-        public Page() {
+        public Page(params Download[] tasks) {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            // The manager reads its component list; these tests never start a download.
-            Directory.CreateDirectory(Root);
+            // The manager reads its component list and tasks.json; these tests never start a download.
+            Directory.CreateDirectory(Path.Combine(Root, "data"));
+            File.WriteAllText(Path.Combine(Root, "data", "tasks.json"), Util.Json().Serialize(tasks));
             File.WriteAllText(Path.Combine(Root, "components.json"), "{\"components\":[{\"name\":\"aria2c.exe\",\"bytes\":1,\"sha256\":\"" + new string('0', 64) + "\",\"bundled\":true}]}");
             Manager = new Manager(Root);
             Window = new MainWindow(Manager, false);
@@ -93,6 +94,50 @@ public class PluginMessageTests {
             Assert.StartsWith("代理地址无效", page.Notice());
             Assert.Equal(before, page.Manager.Config.MaxConcurrent);
             Assert.Equal("", page.Manager.Config.Proxy);
+        } });
+    }
+
+    static Download Finished(string folder, string name, int order) {
+        return new Download { Id = "00000000000000f" + order, Title = name, Kind = "file", Status = "已完成", Progress = 100, Url = Link + "/" + name, Destination = folder, File = Path.Combine(folder, name), Added = order };
+    }
+
+    [Fact]
+    public void PageActionsActOnTheTaskTheyName() {
+        string folder = Path.Combine(Path.GetTempPath(), "ruxget-done-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "a.bin"), "a"); File.WriteAllText(Path.Combine(folder, "b.bin"), "b");
+        MainWindowTests.Sta(() => { using (var page = new Page(Finished(folder, "a.bin", 1), Finished(folder, "b.bin", 2), Finished(folder, "gone.bin", 3))) {
+            // The hidden grid's selection is another task than the one the page names.
+            typeof(MainWindow).GetMethod("SelectTask", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(page.Window, new object[] { "00000000000000f1" });
+            string moved = Path.Combine(page.Root, "moved");
+            page.Post("PluginMessage", new { action = "job.relocate", id = "00000000000000f2", destination = moved });
+            Assert.True(File.Exists(Path.Combine(moved, "b.bin")));
+            Assert.True(File.Exists(Path.Combine(folder, "a.bin")));
+            Assert.Equal(Path.Combine(moved, "b.bin"), page.Job("00000000000000f2").File);
+            // The finished-task prompt's choice opens the file, which is gone here.
+            page.Post("PluginMessage", new { action = "completion.action", id = "00000000000000f3", choice = "open" });
+            Assert.Equal("文件已不存在，可能已被移动或删除", page.Notice());
+        } });
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void AnEngineThatFailsAfterTheViewIsBuiltShowsTheFailure() {
+        MainWindowTests.Sta(() => { using (var page = new Page()) {
+            // A view library whose browser engine fails a moment after Initialize has begun (under
+            // another file name, as an assembly named MilaLor is loaded already).
+            string library = Path.Combine(page.Root, "FailingView.dll");
+            var built = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.Windows.Forms.dll" }, library),
+                "namespace MilaLor { public class PluginView : System.Windows.Forms.Control { public event System.Action<string> Message, FileDropped; public void Send(string json) { }" +
+                " public async System.Threading.Tasks.Task Initialize(string cache) { await System.Threading.Tasks.Task.Delay(100); throw new System.Exception(\"engine failed\"); } } }");
+            Assert.False(built.Errors.HasErrors);
+            Assert.NotEqual(IntPtr.Zero, page.Window.Handle);
+            page.Window.InitializePlugin(Path.Combine(page.Root, "cache"), library).GetAwaiter().GetResult();
+            Label failure = null;
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed < TimeSpan.FromSeconds(10) && (failure = page.Window.Controls.OfType<Label>().FirstOrDefault(l => l.Text.StartsWith("下载界面未能启动"))) == null) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.NotNull(failure);
+            Assert.EndsWith("engine failed", failure.Text);
         } });
     }
 
