@@ -114,6 +114,12 @@ public class MediaTests : IDisposable {
       Assert.Equal(new[] { video.Id }, m.ThumbIds());
       var cover = Convert.FromBase64String(m.ThumbData(video.Id));
       Assert.Equal(new byte[] { 0xff, 0xd8 }, cover.Take(2));
+      // Sound of the same page beside its finished video leaves the video as it was.
+      string shelf = Path.GetDirectoryName(done[0].File);
+      var sound = Wait(m, m.AddAudio(host + "page.html", shelf, false).Id)[0];
+      Assert.True(sound.Status == "已完成", sound.Error);
+      Assert.Equal(files["clip.mp4"], File.ReadAllBytes(done[0].File));
+      Assert.Equal(new[] { "封面 视频.mp3", "封面 视频.mp4" }, Directory.GetFiles(shelf).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
     }
   }
 
