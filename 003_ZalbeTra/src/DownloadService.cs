@@ -19,9 +19,9 @@ static class DownloadService {
   /// A playlist becomes a catalog, a single video gives null; the probe only uses yt-dlp, which
   /// is fetched on first need.
   /// </summary>
-  public static PlaylistCatalog ProbePlaylist(string urlOrPath) {
-    new ComponentStore(Util.Root).Ensure(new[] { "yt-dlp.exe" }, null, null, CancellationToken.None);
-    return Catalog(Util.Root, urlOrPath, CancellationToken.None);
+  public static PlaylistCatalog ProbePlaylist(string urlOrPath, string proxy) {
+    new ComponentStore(Util.Root).Ensure(new[] { "yt-dlp.exe" }, proxy, null, CancellationToken.None);
+    return Catalog(Util.Root, urlOrPath, proxy, CancellationToken.None);
   }
   // The last path segment of a link, or the file name of a path; "" when there is none.
   public static string FileName(string urlOrPath) {
@@ -29,9 +29,9 @@ static class DownloadService {
     string name = Uri.TryCreate(text, UriKind.Absolute, out uri) && !uri.IsFile ? Uri.UnescapeDataString(uri.AbsolutePath.TrimEnd('/').Split('/').Last()) : Path.GetFileName((uri != null ? uri.LocalPath : text).TrimEnd('/', '\\'));
     return name.Trim().Length == 0 ? "" : Util.Name(name);
   }
-  internal static PlaylistCatalog Catalog(string root, string source, CancellationToken cancel) {
+  internal static PlaylistCatalog Catalog(string root, string source, string proxy, CancellationToken cancel) {
     string error = null, text;
-    using (var process = Start(root, new[] { "--ignore-config", "--encoding", "utf-8", "--flat-playlist", "-J" }.Concat(Target(source)))) {
+    using (var process = Start(root, new[] { "--ignore-config", "--encoding", "utf-8", "--flat-playlist", "-J" }.Concat(proxy.Length > 0 ? new[] { "--proxy", proxy } : new string[0]).Concat(Target(source)))) {
       process.ErrorDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("ERROR:")) error = e.Data; };
       process.BeginErrorReadLine();
       // Cancelling ends yt-dlp, which closes its output and ends the read.

@@ -473,7 +473,7 @@ public partial class MainWindow : Form {
             PluginSend(new { type = "editor.status", source = url, playlist = false, state = "checking" });
             try {
                 bool video = MainWindow.VideoLink(new Uri(url));
-                PlaylistCatalog catalog = video ? await Task.Run(() => DownloadService.ProbePlaylist(url)) : null;
+                PlaylistCatalog catalog = video ? await Task.Run(() => DownloadService.ProbePlaylist(url, manager.ProxyUrl)) : null;
                 if (editorToken != token || manager.Config.Folder != editorFolder) return;
                 playlistCatalog = catalog;
                 playlistSource = url;
@@ -510,7 +510,7 @@ public partial class MainWindow : Form {
             string target = Convert.ToString(data["path"]);
             PluginSend(new { type = "editor.status", source = target, url = target, title = DownloadService.FileName(target), playlist = false, state = "checking" });
             try {
-                PlaylistCatalog catalog = await Task.Run(() => DownloadService.ProbePlaylist(target));
+                PlaylistCatalog catalog = await Task.Run(() => DownloadService.ProbePlaylist(target, manager.ProxyUrl));
                 if (editorToken.Length == 0) return;
                 playlistCatalog = catalog;
                 PluginSend(new { type = "editor.status", source = target, url = catalog == null ? target : catalog.PlaylistTarget, title = catalog == null ? DownloadService.FileName(target) : DownloadService.FileName(catalog.PlaylistTarget), playlist = catalog != null, state = "checked" });

@@ -127,7 +127,7 @@ namespace ZalbeTra {
         try {
           var source=Playlist.Source(url);
           PluginSend(new{@event="collectionStatus",token=token,request=request,message="正在读取列表，不会开始下载…"});
-          var catalog=await System.Threading.Tasks.Task.Run(delegate{return Playlist.Read(source.ToString(), null, manager.DataDirectory, readCancel.Token);});
+          var catalog=await System.Threading.Tasks.Task.Run(delegate{return Playlist.Read(manager, source.ToString(), null, readCancel.Token);});
           // After the await the editor may have closed or a newer read may have started; the
           // catalog is stored and sent only if this read is still current and was not cancelled.
           if(token==editorToken && ReferenceEquals(playlistCancel,readCancel) && !readCancel.IsCancellationRequested){playlistCatalog=catalog;playlistSource=source;PluginSend(new{@event="collection",token=token,request=request,catalog=catalog});}

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading;
 using System.Web.Script.Serialization;
 namespace ZalbeTra {
@@ -24,16 +23,11 @@ public class PlaylistEntry {
 }
 static class Playlist {
   public static PlaylistCatalog Read(Manager m, string source, Action<ComponentProgress> progress, CancellationToken ct) { return Read(m.Components, m.Root, m.ProxyUrl, source, progress, ct); }
-  // The program root is the parent of the data folder.
-  public static PlaylistCatalog Read(string source, Action<ComponentProgress> progress, string dataDirectory, CancellationToken ct) {
-    string root = Path.GetDirectoryName(Path.GetFullPath(dataDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-    return Read(new ComponentStore(root), root, null, source, progress, ct);
-  }
   // Reading a list needs only yt-dlp; a single video is not a list.
   static PlaylistCatalog Read(ComponentStore store, string root, string proxy, string source, Action<ComponentProgress> progress, CancellationToken ct) {
     store.Ensure(new[] { "yt-dlp.exe" }, proxy, progress, ct);
     if (progress != null) progress(new ComponentProgress { Name = "yt-dlp.exe", Message = "正在读取列表…", Percent = 100 });
-    var catalog = DownloadService.Catalog(root, source, ct);
+    var catalog = DownloadService.Catalog(root, source, proxy, ct);
     if (catalog == null) throw new Exception("这个链接不是播放列表，请按单个视频添加");
     return catalog;
   }

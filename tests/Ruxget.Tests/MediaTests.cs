@@ -15,7 +15,7 @@ public class MediaTests : IDisposable {
   readonly string root = Path.Combine(Path.GetTempPath(), "ruxget-media-" + Guid.NewGuid().ToString("N"));
   readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
   readonly HttpListener listener = new HttpListener();
-  readonly List<string> ranges = new List<string>();
+  readonly List<string> ranges = new List<string>(), asked = new List<string>();
   readonly string host;
 
   public MediaTests() {
@@ -46,7 +46,7 @@ public class MediaTests : IDisposable {
       ThreadPool.QueueUserWorkItem(_ => {
         string path = Uri.UnescapeDataString(c.Request.Url.AbsolutePath).TrimStart('/'), range = c.Request.Headers["Range"];
         // slow/ sends 2 KiB every 150 ms and honours "bytes=N-" ranges, so a download can be paused and continued.
-        bool slow = path.StartsWith("slow/"); byte[] data; lock (files) { files.TryGetValue(slow ? path.Substring(5) : path, out data); if (slow) ranges.Add(range ?? ""); }
+        bool slow = path.StartsWith("slow/"); byte[] data; lock (files) { files.TryGetValue(slow ? path.Substring(5) : path, out data); if (slow) ranges.Add(range ?? ""); asked.Add(c.Request.RawUrl); }
         try {
           int from = slow && range != null ? int.Parse(range.Substring(6).TrimEnd('-')) : 0;
           c.Response.StatusCode = data == null ? 404 : from > 0 ? 206 : 200;
@@ -162,6 +162,8 @@ public class MediaTests : IDisposable {
     Components(null);
     using (var m = new Manager(root)) {
       var messages = new List<string>();
+      // The read goes through the proxy of the settings (this server), which is asked for the whole link.
+      m.Config.Proxy = host;
       var catalog = Playlist.Read(m, Playlist.Source(" " + host + "feed.xml "), p => { lock (messages) messages.Add(p.Message); }, CancellationToken.None);
       Assert.Equal("测试列表", catalog.Title);
       Assert.Equal(host + "feed.xml", catalog.PlaylistTarget);
@@ -169,8 +171,9 @@ public class MediaTests : IDisposable {
       Assert.Equal(new double?[] { 1.0, null }, catalog.entries.Select(e => e.Duration));
       Assert.True(catalog.entries.All(e => e.selectable));
       Assert.Equal("正在读取列表…", messages.Last());
-      Assert.Null(DownloadService.Catalog(root, host + "clip.mp4", CancellationToken.None));
-      Assert.Throws<NotSupportedException>(() => DownloadService.Catalog(root, host + "plain.html", CancellationToken.None));
+      lock (files) Assert.Contains(host + "feed.xml", asked);
+      Assert.Null(DownloadService.Catalog(root, host + "clip.mp4", "", CancellationToken.None));
+      Assert.Throws<NotSupportedException>(() => DownloadService.Catalog(root, host + "plain.html", "", CancellationToken.None));
       var added = m.AddCollection(catalog, catalog.entries.Select(e => e.Clone()).ToArray(), root, "audio", false, false);
       Assert.Equal(new[] { "第一集", "Second" }, added.Select(j => j.Title));
       Assert.All(added, j => Assert.Equal("audio", j.Kind));
