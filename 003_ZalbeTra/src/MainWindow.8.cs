@@ -150,6 +150,9 @@ namespace ZalbeTra {
       // Preview neither answers the browser nor runs the scheduler, so no download starts.
       if (!preview) Shown += ListenBrowser;
       if (!preview && manager.RecoveryNotice != null) Shown += StartupReports;
+      // The page takes the update's done notice once it is ready; without the web interface's
+      // library the native window takes it and shows it in the status text.
+      if (!preview && !File.Exists(Path.Combine(Util.Root, "MilaLor.dll"))) Shown += delegate { status.Text = Updater.TakeDoneNotice(manager.DataDirectory) ?? status.Text; };
       Shown += delegate { StartUpdateChecks(); if (!preview) timer.Start(); };
       UpdateTrayText();
       RefreshJobs();

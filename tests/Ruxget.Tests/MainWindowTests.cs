@@ -140,6 +140,25 @@ public class MainWindowTests {
         });
     }
 
+    [Fact]
+    public void AfterAnUpdateTheWindowShowsTheDoneNoticeAndEmptiesTheUpdateFolder() {
+        Sta(() => {
+            using (var start = new Start()) {
+                // What setup leaves in data/update after an update: its notice and the installer.
+                string update = Path.Combine(start.Root, "data", "update");
+                Directory.CreateDirectory(update);
+                File.WriteAllText(Path.Combine(update, "done.json"), "{\"version\":\"" + Updater.CurrentVersion + "\",\"ok\":true}");
+                File.WriteAllBytes(Path.Combine(update, "Ruxget-" + Updater.CurrentVersion + "-Setup.exe"), new byte[4096]);
+                // The next start of the window.
+                using (var next = new MainWindow(start.Manager, false)) {
+                    next.Show(); Application.DoEvents();
+                    Assert.Equal("已更新到 " + Updater.CurrentVersion, ((Label)typeof(MainWindow).GetField("status", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(next)).Text);
+                }
+                Assert.Empty(Directory.GetFileSystemEntries(update));
+            }
+        });
+    }
+
     // The framed layout (PreparePluginLayout) keeps window.json; its resize handling needs user32,
     // which Mono lacks, so the window is never shown here and the close-time save is called directly.
     [Fact]
