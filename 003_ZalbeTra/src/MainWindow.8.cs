@@ -406,8 +406,8 @@ namespace ZalbeTra {
     }
 
     /// <summary>
-    /// The new-download form whose add runs off the UI thread (DialogStart); the fields are those
-    /// of NewDownload's form.
+    /// Only the fields that DialogStart (MainWindow.5.cs) reads: nothing creates this class, as
+    /// NewDownload (MainWindow.2.cs) is the new-download dialog.
     /// </summary>
     sealed partial class AddDialog {
       readonly Button start;
@@ -417,29 +417,6 @@ namespace ZalbeTra {
       readonly (IDictionary<string, object> input, MainWindow main) context;
       readonly (Form form, MainWindow owner) dialog;
       Download created;
-
-      public AddDialog(MainWindow main, IDictionary<string, object> input) {
-        context = (input, main);
-        Form f = main.Dialog("新建下载", 590, 330);
-        dialog = (f, main);
-        main.LabelAt(f, "下载链接或种子文件", 24, 22);
-        url = new TextBox { Left = 24, Top = 48, Width = 542, Text = input == null ? "" : Util.Str(input, "url", "") };
-        main.LabelAt(f, "下载类型", 24, 94);
-        kind = new ComboBox { Left = 24, Top = 122, Width = 252, DropDownStyle = ComboBoxStyle.DropDownList };
-        kind.Items.AddRange(new object[] { "普通文件（分段下载）", "网页视频 / HLS / DASH", "仅声音 MP3", "磁力链接（BT）", "BT 种子文件" });
-        string given = input == null ? "file" : Util.Str(input, "kind", "file");
-        kind.SelectedIndex = Math.Max(0, Array.IndexOf(new[] { "file", "video", "audio", "magnet", "torrent" }, given == "tracks" ? "video" : given));
-        main.LabelAt(f, "最高画质", 304, 94);
-        height = new ComboBox { Left = 304, Top = 122, Width = 262, DropDownStyle = ComboBoxStyle.DropDownList };
-        height.Items.AddRange(new object[] { "720p", "1080p", "2160p", "4320p" }); height.SelectedIndex = 1;
-        main.LabelAt(f, "本次保存到", 24, 168);
-        folder = new TextBox { Left = 24, Top = 196, Width = 542, Text = main.manager.Config.Folder };
-        categorize = new CheckBox { Left = 24, Top = 234, Width = 542, Height = 28, Text = "按类型放入子文件夹（视频、音乐、压缩包等）", Checked = main.manager.Config.AutoCategorize };
-        start = main.Button("开始下载", true); start.SetBounds(426, 276, 140, 38);
-        start.Click += delegate { DialogStart(); };
-        f.Controls.AddRange(new Control[] { url, kind, height, folder, categorize, start });
-        f.AcceptButton = start;
-      }
     }
   }
 }
