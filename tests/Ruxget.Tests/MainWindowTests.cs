@@ -193,17 +193,17 @@ public class MainWindowTests {
     }
 
     // Chrome starts Ruxget.exe with the extension's origin and speaks length-prefixed JSON frames.
-    static string Native(string folder, string origin, string json) {
+    internal static System.Collections.Generic.Dictionary<string, object> Native(string folder, string origin, object request) {
         var run = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "Ruxget.exe") + "\" " + origin) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
         using (var process = Process.Start(run)) {
-            byte[] frame = Encoding.UTF8.GetBytes(json);
+            byte[] frame = Encoding.UTF8.GetBytes(Util.Json().Serialize(request));
             process.StandardInput.BaseStream.Write(BitConverter.GetBytes(frame.Length), 0, 4);
             process.StandardInput.BaseStream.Write(frame, 0, frame.Length);
             process.StandardInput.Close();
             string reply = Encoding.UTF8.GetString(BrowserBridge.ReadFrame(process.StandardOutput.BaseStream));
             Assert.True(process.WaitForExit(30000));
             Assert.Equal(0, process.ExitCode);
-            return reply;
+            return Util.Json().Deserialize<System.Collections.Generic.Dictionary<string, object>>(reply);
         }
     }
 
@@ -215,10 +215,10 @@ public class MainWindowTests {
             File.Copy(typeof(MainWindow).Assembly.Location, Path.Combine(folder, "Ruxget.exe"));
             string origin = "chrome-extension://" + new string('k', 32) + "/";
             File.WriteAllText(Path.Combine(folder, "native-host.json"), Util.Json().Serialize(new { name = BrowserBridge.Host, allowed_origins = new[] { origin } }));
-            var reply = Util.Json().Deserialize<System.Collections.Generic.Dictionary<string, object>>(Native(folder, origin, "{\"action\":\"ping\"}"));
+            var reply = Native(folder, origin, new { action = "ping" });
             Assert.Equal(true, reply["ok"]);
             Assert.Equal("0.4.108", reply["version"]);
-            var refused = Util.Json().Deserialize<System.Collections.Generic.Dictionary<string, object>>(Native(folder, "chrome-extension://" + new string('p', 32) + "/", "{\"action\":\"ping\"}"));
+            var refused = Native(folder, "chrome-extension://" + new string('p', 32) + "/", new { action = "ping" });
             Assert.Equal(false, refused["ok"]);
         } finally { Directory.Delete(folder, true); }
     }

@@ -124,27 +124,14 @@ public class PluginMessageTests {
                 new Download { Id = "0123456789abcdef", Title = "running", Status = "下载中", Progress = 40, Url = Link },
                 new Download { Id = "fedcba9876543210", Title = "done", Status = "已完成", Progress = 100, Url = Link }
             }));
-            var status = Native(folder, origin, new { action = "status", ids = new[] { "fedcba9876543210" } });
+            var status = MainWindowTests.Native(folder, origin, new { action = "status", ids = new[] { "fedcba9876543210" } });
             Assert.Equal(false, status["running"]);
             var jobs = ((System.Collections.ArrayList)status["jobs"]).Cast<IDictionary<string, object>>().ToArray();
             Assert.Equal("done", Util.Str(jobs.Single(), "state"));
-            var open = Native(folder, origin, new { action = "open", id = "0123456789abcdef" });
+            var open = MainWindowTests.Native(folder, origin, new { action = "open", id = "0123456789abcdef" });
             Assert.Equal(false, open["ok"]);
             Assert.Equal("文件还没下载完成", open["error"]);
         } finally { Directory.Delete(folder, true); }
-    }
-
-    // Runs the copied program as Chrome starts a native host: one length-prefixed frame each way.
-    static Dictionary<string, object> Native(string folder, string origin, object request) {
-        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "Ruxget.exe") + "\" " + origin) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = folder };
-        using (var process = Process.Start(start)) {
-            byte[] body = Encoding.UTF8.GetBytes(Util.Json().Serialize(request));
-            var input = process.StandardInput.BaseStream;
-            input.Write(BitConverter.GetBytes(body.Length), 0, 4); input.Write(body, 0, body.Length); input.Flush();
-            byte[] reply = BrowserBridge.ReadFrame(process.StandardOutput.BaseStream);
-            Assert.True(process.WaitForExit(20000));
-            return Util.Json().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(reply));
-        }
     }
 }
 }

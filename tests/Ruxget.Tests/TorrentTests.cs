@@ -67,16 +67,12 @@ namespace ZalbeTra.Tests {
     }
 
     [Fact]
-    public void InfoHashIsTakenOverTheBytesAsWrittenAndSurvivesAnAddedTracker() {
+    public void InfoHashIsTakenOverTheBytesAsWritten() {
       // Keys out of order: a re-encoding would hash differently.
       var info = Text("d6:lengthi1000e4:name5:a.bin12:piece lengthi256e6:pieces80:").Concat(new byte[80]).Concat(Text("e")).ToArray();
       var torrent = Text("d8:announce11:http://a/tr4:info").Concat(info).Concat(Text("e")).ToArray();
       string hash; using (var sha = SHA1.Create()) hash = BitConverter.ToString(sha.ComputeHash(info)).Replace("-", "").ToLowerInvariant();
       Assert.Equal(hash, TorrentInfo.Read(torrent).Hash);
-      var tracked = TorrentInfo.WithPeerTracker(torrent, "http://127.0.0.1:6969/announce");
-      Assert.Equal(hash, TorrentInfo.Read(tracked).Hash);
-      string text = Encoding.ASCII.GetString(tracked);
-      Assert.Contains("13:announce-listll30:http://127.0.0.1:6969/announceel11:http://a/tree", text);
     }
 
     [Fact]

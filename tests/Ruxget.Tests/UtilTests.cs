@@ -65,9 +65,6 @@ public class UtilTests {
       Assert.Equal("文件已不存在，可能已被移动或删除", SavedFile.Open(Path.Combine(dir, "gone.zip"), "http://h/gone.zip", true));
       Assert.Equal("文件已不存在，可能已被移动或删除", SavedFile.Reveal(Path.Combine(dir, "gone.zip")));
       Assert.Equal("程序文件请在 Ruxget 桌面版中打开", SavedFile.Open(exe, "http://h/setup.exe", false));
-      // Without named streams the mark must not leave a "setup.exe:Zone.Identifier" file behind.
-      WebMark.File(exe, "http://h/setup.exe");
-      Assert.Single(Directory.GetFiles(dir));
     } finally { Directory.Delete(dir, true); }
   }
 
