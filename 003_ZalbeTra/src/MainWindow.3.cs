@@ -441,8 +441,8 @@ public partial class MainWindow : Form {
         if (action == "window.drag") { if (Control.MouseButtons == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle,0xA1,new IntPtr(2),IntPtr.Zero); Activate(); } return; }
         if (action == "theme.set") {
             string theme=Util.Str(data,"theme","system");
-            // Every setting is copied unchanged except Theme, because SaveConfig takes a whole
-            // Settings object.
+            // Every setting that SaveConfig reads is copied unchanged except Theme, because it takes
+            // a whole Settings object; the ones it does not read stay as they are.
             manager.SaveConfig(new Settings { Destination=manager.Config.Destination, Folder=manager.Config.Folder, VideoKind=manager.Config.VideoKind, VideoHeight=manager.Config.VideoHeight, AutoCategorize=manager.Config.AutoCategorize,
                 ProxyMode=VPN.Normalize(manager.Config.ProxyMode), ProxyEndpoint=VPN.Endpoint(manager.Config.ProxyMode), ProxyReviewed=manager.Config.ProxyReviewed, Theme=theme });
             SetTheme(theme); PushPluginState(); return;
@@ -511,12 +511,13 @@ public partial class MainWindow : Form {
             PluginSend(new { type = "editor.status", source = target, url = target, title = DownloadService.FileName(target), playlist = false, state = "checking" });
             try {
                 PlaylistCatalog catalog = await Task.Run(() => DownloadService.ProbePlaylist(target, manager.ProxyUrl));
-                if (editorToken.Length == 0) return;
+                if (editorToken != Util.Str(data, "token", "")) return;
                 playlistCatalog = catalog;
                 PluginSend(new { type = "editor.status", source = target, url = catalog == null ? target : catalog.PlaylistTarget, title = catalog == null ? DownloadService.FileName(target) : DownloadService.FileName(catalog.PlaylistTarget), playlist = catalog != null, state = "checked" });
             }
             catch (OperationCanceledException) { return; }
             catch (Exception ex) {
+                if (editorToken != Util.Str(data, "token", "")) return;
                 PluginSend(new { type = "editor.status", source = target, url = target, title = DownloadService.FileName(target), playlist = false, state = "failed", message = "解析失败：" + Util.SafeError(ex.Message) });
             }
             return;
@@ -563,7 +564,7 @@ public partial class MainWindow : Form {
         else if(action=="job.open"){ Download job=JobById(id); if(job!=null && Util.Str(data,"target","file")=="folder")OpenJobFolder(job); else PluginOpenFile(id); }
         else if(action=="job.actions"){
             Download job=JobById(id);
-            if(job!=null)PluginSend(new{type="job.actions",id=id,pause=CanPause(job),resume=CanResume(job),forget=CanForget(job) || CanPause(job) || job.Status=="正在暂停",open=File.Exists(Util.OutputFolder(job,null)),menu=true});
+            if(job!=null)PluginSend(new{type="job.actions",id=id,pause=CanPause(job),resume=CanResume(job),forget=CanForget(job) || CanPause(job) || job.Status=="正在暂停",open=File.Exists(job.File),menu=true});
         }
         else if(action=="job.relocate") {
             // Selected acts on the grid's selection, so the task the page names is selected first.

@@ -64,6 +64,13 @@ public class PluginMessageTests {
             page.Post("HandlePluginMessage", new { command = "add", token = token, kind = "file", url = Link + "?2", height = 1080, categorize = false });
             Assert.Equal("已添加到下载队列", page.Notice());
             Assert.Contains(page.Manager.Snapshot(), j => j.Url == Link + "?2");
+            // A probe of a picked file that ends after another editor opened leaves that editor's status alone.
+            page.Post("HandlePluginMessage", new { command = "new", url = Link + "?3" });
+            token = Util.Str((IDictionary<string, object>)page.Last("type", "editor")["editor"], "token");
+            page.Post("PluginMessage", new { action = "editor.picked", token = token, path = Path.Combine(page.Root, "list.m3u8") }, () => true);
+            var clock = Stopwatch.StartNew();
+            page.Post("HandlePluginMessage", new { command = "new", url = Link + "?4" }, () => clock.ElapsedMilliseconds > 2000);
+            Assert.Equal("checking", Util.Str(page.Last("type", "editor.status"), "state"));
         } });
     }
 
@@ -114,6 +121,9 @@ public class PluginMessageTests {
             Assert.True(File.Exists(Path.Combine(moved, "b.bin")));
             Assert.True(File.Exists(Path.Combine(folder, "a.bin")));
             Assert.Equal(Path.Combine(moved, "b.bin"), page.Job("00000000000000f2").File);
+            // The task menu offers open for a finished task whose file is there.
+            page.Post("PluginMessage", new { action = "job.actions", id = "00000000000000f2" });
+            Assert.True(Util.Bool(page.Last("type", "job.actions"), "open"));
             // The finished-task prompt's choice opens the file, which is gone here.
             page.Post("PluginMessage", new { action = "completion.action", id = "00000000000000f3", choice = "open" });
             Assert.Equal("文件已不存在，可能已被移动或删除", page.Notice());
