@@ -325,9 +325,12 @@ namespace ZalbeTra
                   else key.DeleteValue(value.Name, false);
                }
             }
-            // Longest paths first so child keys go before their parents. Any key still holding
-            // values or subkeys is kept.
-            foreach (string path in group.Values.Select(v => v.Path).Distinct().OrderByDescending(p => p.Length))
+            // Longest paths first so child keys go before their parents. The keys between two of the
+            // group's keys (shell and open under the scheme) were created with them and go too. Any
+            // key still holding values or subkeys is kept.
+            var paths = group.Values.Select(v => v.Path).Distinct().ToArray();
+            foreach (string path in paths.SelectMany(p => Enumerable.Range(1, p.Length - 1).Where(i => p[i] == '\\').Select(i => p.Substring(0, i))
+               .Where(parent => paths.Any(q => parent.StartsWith(q + "\\"))).Concat(new[] { p })).Distinct().OrderByDescending(p => p.Length))
             {
                using (var key = registry.OpenSubKey(path))
                {
