@@ -151,11 +151,11 @@ namespace ZalbeTra {
           // Accepts 1 to 100 distinct indices, each in range and marked selectable; for example
           // [0, 0] fails the distinct check.
           if(indices.Length<1||indices.Length>100||indices.Distinct().Count()!=indices.Length||indices.Any(delegate(int index){return index<0||index>=playlistCatalog.entries.Length||!playlistCatalog.entries[index].selectable;}))throw new Exception("请勾选可下载的条目");
-          int collectionHeight=Convert.ToInt32(raw["height"]); bool collectionCategory=Convert.ToBoolean(raw["categorize"]); string collectionFolder=editorFolder;
+          int collectionHeight=Convert.ToInt32(raw["height"]); bool collectionCategory=Convert.ToBoolean(raw["categorize"]); string collectionFolder=editorFolder; var collectionCatalog=playlistCatalog;
           // Takes clones of the chosen entries before the awaits below.
           var collectionChosen=indices.Select(delegate(int index){return playlistCatalog.entries[index].Clone();}).ToArray();
           manager.Config.VideoHeight=collectionHeight;manager.Config.VideoKind=type;await System.Threading.Tasks.Task.Run(delegate{manager.Save();});
-          int adic=await System.Threading.Tasks.Task.Run(delegate{return manager.AddCollection(playlistCatalog, collectionChosen, collectionFolder, type, collectionCategory, false).Count;});
+          int adic=await System.Threading.Tasks.Task.Run(delegate{return manager.AddCollection(collectionCatalog, collectionChosen, collectionFolder, type, collectionCategory, false).Count;});
           // The editor is cleared only if it is still the one the command came from.
           if(token==editorToken){editorToken="";editorInput=null;playlistCatalog=null;}
           PluginNotice("已添加 "+adic+" 项任务","editor"); return;
