@@ -59,9 +59,9 @@ namespace ZalbeTra {
       var footer = new Panel { Dock = DockStyle.Bottom, Height = 118, Padding = new Padding(24,10,24,12), BackColor = Color.FromArgb(237, 232, 217) };
       summary.Dock = DockStyle.Top; summary.Height = 28; summary.Font = new Font(Font.FontFamily, 11, FontStyle.Bold);
       footer.Controls.Add(summary);
-      // Bringing the summary to the front makes it dock first, so it sits above the note in the
+      // Sending the summary to the back makes it dock first, so it sits above the note in the
       // footer.
-      footer.Controls.Add(new Label { Dock = DockStyle.Top, Height = 35, ForeColor=Color.FromArgb(106,108,85), Text="校验跨文件数据块时，可能留下少量未选文件的边界数据；已有文件不会自动删除。", AutoEllipsis=true }); summary.BringToFront();
+      footer.Controls.Add(new Label { Dock = DockStyle.Top, Height = 35, ForeColor=Color.FromArgb(106,108,85), Text="校验跨文件数据块时，可能留下少量未选文件的边界数据；已有文件不会自动删除。", AutoEllipsis=true }); summary.SendToBack();
       var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
       start.Text = "下载所选文件"; start.Width = 150; start.Height = 34;
       start.FlatStyle = FlatStyle.Flat; start.FlatAppearance.BorderSize = 0;
