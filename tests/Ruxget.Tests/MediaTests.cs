@@ -61,7 +61,7 @@ public class MediaTests : IDisposable {
     }
   }
   static void Run(string args) { using (var p = Process.Start(new ProcessStartInfo("ffmpeg", "-loglevel error -y " + args) { UseShellExecute = false })) p.WaitForExit(); }
-  static string Which(string name) { return Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator).Select(d => Path.Combine(d, name)).First(File.Exists); }
+  internal static string Which(string name) { return Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator).Select(d => Path.Combine(d, name)).First(File.Exists); }
   static string Hash(byte[] data) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
 
   // components.json as the build writes it: aria2c bundled, the video components served here;

@@ -64,12 +64,19 @@ public class PluginMessageTests {
             page.Post("HandlePluginMessage", new { command = "add", token = token, kind = "file", url = Link + "?2", height = 1080, categorize = false });
             Assert.Equal("已添加到下载队列", page.Notice());
             Assert.Contains(page.Manager.Snapshot(), j => j.Url == Link + "?2");
-            // A probe of a picked file that ends after another editor opened leaves that editor's status alone.
+            // A probe of a picked file (the machine's yt-dlp reading a local list) that ends after
+            // another editor opened leaves that editor's status alone.
+            string tool = Path.Combine(page.Root, "bin", "yt-dlp.exe"), list = Path.Combine(page.Root, "list.m3u8"), program = Util.Root;
+            Directory.CreateDirectory(Path.GetDirectoryName(tool)); File.Copy(MediaTests.Which("yt-dlp"), tool);
+            File.WriteAllText(Path.Combine(page.Root, "components.json"), "{\"components\":[{\"name\":\"yt-dlp.exe\",\"bytes\":" + new FileInfo(tool).Length + ",\"sha256\":\"" + ComponentStore.Hash(tool) + "\",\"bundled\":true}]}");
+            File.WriteAllText(list, "#EXTM3U\n#EXT-X-TARGETDURATION:1\n#EXTINF:1,\nseg0.ts\n#EXT-X-ENDLIST\n");
+            Util.Root = page.Root;
             page.Post("HandlePluginMessage", new { command = "new", url = Link + "?3" });
             token = Util.Str((IDictionary<string, object>)page.Last("type", "editor")["editor"], "token");
-            page.Post("PluginMessage", new { action = "editor.picked", token = token, path = Path.Combine(page.Root, "list.m3u8") }, () => true);
+            page.Post("PluginMessage", new { action = "editor.picked", token = token, path = list }, () => true);
             var clock = Stopwatch.StartNew();
-            page.Post("HandlePluginMessage", new { command = "new", url = Link + "?4" }, () => clock.ElapsedMilliseconds > 2000);
+            page.Post("HandlePluginMessage", new { command = "new", url = Link + "?4" }, () => clock.ElapsedMilliseconds > 3000);
+            Util.Root = program;
             Assert.Equal("checking", Util.Str(page.Last("type", "editor.status"), "state"));
         } });
     }
