@@ -11,10 +11,10 @@ using Xunit;
 
 namespace ZalbeTra.Tests {
   public class SetupTests : IDisposable {
-    // tests/Ruxget.Tests/bin/<Configuration>/net48 -> 003_ZalbeTra/WelroRia/bin/<Configuration>/net48
+    // tests/Ruxget.Tests/bin/<Configuration>/net48 -> ZalbeTra/WelroRia/bin/<Configuration>/net48
     // (CodeBase, as the test runner may shadow-copy the assembly elsewhere)
     static readonly string Here = Path.GetDirectoryName(new Uri(typeof(SetupTests).Assembly.CodeBase).LocalPath);
-    static readonly string Setup = Path.GetFullPath(Path.Combine(Here, "..", "..", "..", "..", "..", "003_ZalbeTra", "WelroRia", "bin", Path.GetFileName(Path.GetDirectoryName(Here)), "net48", "WelroRia.exe"));
+    static readonly string Setup = Path.GetFullPath(Path.Combine(Here, "..", "..", "..", "..", "..", "ZalbeTra", "WelroRia", "bin", Path.GetFileName(Path.GetDirectoryName(Here)), "net48", "WelroRia.exe"));
     const string Proto = @"Software\Classes\zalbetra", Chrome = @"Software\Google\Chrome\NativeMessagingHosts\org.veldenor.desktop", Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ZalbeTra";
     readonly string root = Path.Combine(Path.GetTempPath(), "ruxget-setup-" + Guid.NewGuid().ToString("N"));
     readonly string keyPath = @"Software\RuxgetTests\" + Guid.NewGuid().ToString("N");

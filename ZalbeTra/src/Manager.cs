@@ -13,7 +13,7 @@ using System.Threading;
 namespace ZalbeTra {
   /// <summary>
   /// The task list and its engines: plain files and BT run in aria2c (Root\bin\aria2c.exe) over
-  /// JSON-RPC on loopback; video, audio and tracks run in yt-dlp (Manager.2.cs).
+  /// JSON-RPC on loopback; video, audio and tracks run in yt-dlp (Manager.Media.cs).
   /// </summary>
   public partial class Manager : IDisposable {
     public string Root { get; private set; }

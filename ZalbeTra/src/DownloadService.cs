@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 namespace ZalbeTra {
 /// <summary>
-/// Runs yt-dlp from Root\bin: playlist probes here, downloads in Manager.2.cs.
+/// Runs yt-dlp from Root\bin: playlist probes here, downloads in Manager.Media.cs.
 /// </summary>
 static class DownloadService {
   /// <summary>
