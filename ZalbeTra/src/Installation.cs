@@ -145,16 +145,15 @@ namespace ZalbeTra
             root,
             "native-host.json"
          );
-         var origins = BrowserBridge.Origins(
-            WithStore(ExistingOrigins(root, registry)),
-            id
-         );
          Util.Atomic(manifest, new {
             name = "org.veldenor.desktop",
             description = "Ruxget Desktop",
             path = Path.Combine(root, Program),
             type = "stdio",
-            allowed_origins = origins
+            allowed_origins = BrowserBridge.Origins(
+               WithStore(ExistingOrigins(root, registry)),
+               id
+            )
          });
          foreach (var browser in Browsers)
          {
@@ -262,7 +261,7 @@ namespace ZalbeTra
             GuardValue = root,
             Values = new[] {
                Value(registry, uninstall, "DisplayName", "Ruxget"),
-               Value(registry, uninstall, "DisplayVersion", "0.4.108"),
+               Value(registry, uninstall, "DisplayVersion", Updater.CurrentVersion),
                Value(registry, uninstall, "InstallLocation", root),
                Value(registry, uninstall, "DisplayIcon",
                   Path.Combine(root, Program)),
@@ -553,14 +552,13 @@ namespace ZalbeTra
                      value.BeforeNumber = old.BeforeNumber;
                   }
                }
-            var allFiles = manifest.files.Concat(new[] { new InstalledFile {
-               Path = "WelroRia.exe", Sha256 = ComponentStore.Hash(setupTarget)
-            }}).ToArray();
             var next = new InstallReceipt {
                Root = root,
                Id = receipt == null ? Guid.NewGuid().ToString("N") : receipt.Id,
-               Version = "0.4.108",
-               Files = allFiles,
+               Version = Updater.CurrentVersion,
+               Files = manifest.files.Concat(new[] { new InstalledFile {
+                  Path = "WelroRia.exe", Sha256 = ComponentStore.Hash(setupTarget)
+               }}).ToArray(),
                Registry = current,
                Shortcuts = receipt == null ? new string[0] :
                   MigrateShortcuts(root, receipt.Shortcuts)
@@ -792,8 +790,7 @@ namespace ZalbeTra
             throw new Exception("请先关闭 Ruxget 再卸载，下载记录会保留");
          var removable = receipt.Files.ToList();
          // Downloaded components under bin are added so they are removed too.
-         var specs = new ComponentStore(root, null).Specs;
-         foreach (var spec in specs)
+         foreach (var spec in new ComponentStore(root, null).Specs)
             removable.Add(new InstalledFile {
                Path = "bin/" + spec.name, Sha256 = spec.sha256
             });

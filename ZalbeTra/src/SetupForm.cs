@@ -69,8 +69,8 @@ namespace ZalbeTra {
       // The border reuses the disabled button color so the card edge matches the inactive button
       // tone.
       using(Pen border = new Pen(Color.FromArgb(226,220,201)))
-      using(GraphicsPath path2 = SetupWindow.Round(outer,(int)(14.0F * scale)))
-        g.DrawPath(border,path2);
+      using(GraphicsPath borderPath = SetupWindow.Round(outer,(int)(14.0F * scale)))
+        g.DrawPath(border,borderPath);
     }
   }
 }

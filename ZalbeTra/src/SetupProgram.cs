@@ -19,8 +19,7 @@ namespace ZalbeTra {
     if(args.Length>1&&args[0]=="--review"){if(args.Length>2)SetupText.Chinese=args[2]!="en";using(var w=new SetupWindow(Installation.DefaultRoot,true))w.Review(args[1]);return 0;}
     if(args.Length>=2&&args[0]=="--update")return QuietUpdate(args);
     if(args.Length>0&&args[0]=="--uninstall"){
-     string receipt=Path.Combine(Installation.DefaultRoot,"installation.json");
-     var installed=Util.Json().Deserialize<InstallReceipt>(File.ReadAllText(receipt));
+     var installed=Util.Json().Deserialize<InstallReceipt>(File.ReadAllText(Path.Combine(Installation.DefaultRoot,"installation.json")));
      if(Installation.Running(Installation.DefaultRoot))throw new Exception(SetupText.L("请先关闭 Ruxget，再卸载；任务和成品文件会保留。","Close Ruxget before uninstalling. Your tasks and downloaded files are kept."));
      if(MessageBox.Show(SetupText.L("卸载 Ruxget 程序和组件？\n\n任务记录、未完成数据和已下载文件会保留。","Uninstall Ruxget and its components?\n\nTask history, unfinished data and downloaded files are kept."),SetupText.L("卸载 Ruxget","Uninstall Ruxget"),MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return 0;
      string copy=Path.Combine(Path.GetTempPath(),"Veldenor-Uninstall-"+Guid.NewGuid().ToString("N")+".exe");File.Copy(Application.ExecutablePath,copy);
@@ -34,11 +33,11 @@ namespace ZalbeTra {
   static int QuietUpdate(string[] args){
    string root=Installation.DefaultRoot;string reg=null;int parent;
    int.TryParse(args[1],out parent);var rest=args.Skip(2).ToList();
-   int st=rest.IndexOf("--start"),rootAt=rest.IndexOf("--root"),regAt=rest.IndexOf("--registry");
-   var update=st<0?rest:rest.Take(st).ToList();
-   if(rootAt>=0&&rootAt+1<update.Count)root=Path.GetFullPath(update[rootAt+1]);
-   if(regAt>=0&&regAt+1<update.Count)reg=update[regAt+1];
-   bool start=st>=0;string[] startArgs=start?rest.Skip(st+1).Where(a=>a!="--after-update").ToArray():new string[0];
+   int startAt=rest.IndexOf("--start"),rootAt=rest.IndexOf("--root"),regAt=rest.IndexOf("--registry");
+   var updateArgs=startAt<0?rest:rest.Take(startAt).ToList();
+   if(rootAt>=0&&rootAt+1<updateArgs.Count)root=Path.GetFullPath(updateArgs[rootAt+1]);
+   if(regAt>=0&&regAt+1<updateArgs.Count)reg=updateArgs[regAt+1];
+   bool start=startAt>=0;string[] startArgs=start?rest.Skip(startAt+1).Where(a=>a!="--after-update").ToArray():new string[0];
    string data=Path.Combine(root,"data"),staging=Path.Combine(data,"update"),mark=Path.Combine(staging,"applying.json");
    var acquired=Updater.TakeLock();if(acquired==null){if(start)Updater.RequestStart(data);return 0;}
    int exit=0;
@@ -48,12 +47,12 @@ namespace ZalbeTra {
     if(Installation.Running(root))throw new Exception("Ruxget is still running");
     // Kill aria2c belonging to this install (identified by full path)
     foreach(var a in Process.GetProcessesByName("aria2c"))using(a)try{if(string.Equals(a.MainModule.FileName,Path.Combine(root,"bin","aria2c.exe"),StringComparison.OrdinalIgnoreCase)){a.Kill();a.WaitForExit(5000);}}catch{}
-    Directory.CreateDirectory(staging);File.WriteAllText(mark,Util.Json().Serialize(new{version="0.4.108",at=DateTime.UtcNow.ToString("o")}));
+    Directory.CreateDirectory(staging);File.WriteAllText(mark,Util.Json().Serialize(new{version=Updater.CurrentVersion,at=DateTime.UtcNow.ToString("o")}));
     using(var payload=typeof(SetupProgram).Assembly.GetManifestResourceStream("VeldenorPayload")){if(payload==null)throw new Exception("setup payload missing");var baseKey=reg==null?Registry.CurrentUser:Registry.CurrentUser.CreateSubKey(reg);try{Installation.Apply(root,baseKey,payload,Application.ExecutablePath,false);}finally{if(reg!=null)baseKey.Dispose();}}
     foreach(var file in new[]{"pending.json","failed.json","applying.json","launched.json"})try{File.Delete(Path.Combine(staging,file));}catch{}
-    try{File.WriteAllText(Path.Combine(staging,"done.json"),Util.Json().Serialize(new{version="0.4.108",ok=true,at=DateTime.UtcNow.ToString("o")}));}catch{}
+    try{File.WriteAllText(Path.Combine(staging,"done.json"),Util.Json().Serialize(new{version=Updater.CurrentVersion,ok=true,at=DateTime.UtcNow.ToString("o")}));}catch{}
    }catch(Exception e){
-    Updater.RecordFailure(data,"0.4.108",e.Message);
+    Updater.RecordFailure(data,Updater.CurrentVersion,e.Message);
     foreach(var f in new[]{mark,Path.Combine(staging,"launched.json")})try{File.Delete(f);}catch{}
     exit=1;
    }finally{acquired.Dispose();}
