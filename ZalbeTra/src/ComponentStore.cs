@@ -33,17 +33,17 @@ namespace ZalbeTra {
       foreach (var spec in Specs) {
         // Only these four executables are accepted; size must be positive and the hash 64
         // lowercase hex characters.
-        if (!new[] { "aria2c.exe", "yt-dlp.exe", "ffmpeg.exe", "node.exe" }.Contains(spec.name) || spec.bytes <= 0 || !HashText(spec.sha256))
+        if (!new[] { "aria2c.exe", "yt-dlp.exe", "ffmpeg.exe", "node.exe" }.Contains(spec.name) || spec.bytes <= 0 || !IsHashText(spec.sha256))
           throw new Exception("组件清单无效");
         if (!spec.bundled) {
           Uri url;
           // Non-bundled components need an absolute HTTPS source, or a loopback one, with a
           // positive download size and a valid download hash.
-          if (!Uri.TryCreate(spec.url, UriKind.Absolute, out url) || ((url.Scheme != "https" && !url.IsLoopback) || spec.downloadBytes <= 0 || !HashText(spec.downloadSha256))) throw new Exception("组件下载来源无效");
+          if (!Uri.TryCreate(spec.url, UriKind.Absolute, out url) || ((url.Scheme != "https" && !url.IsLoopback) || spec.downloadBytes <= 0 || !IsHashText(spec.downloadSha256))) throw new Exception("组件下载来源无效");
         }
       }
     }
-    static bool HashText(string value) { return value != null && Regex.IsMatch(value, "^[a-f0-9]{64}$"); }
+    static bool IsHashText(string value) { return value != null && Regex.IsMatch(value, "^[a-f0-9]{64}$"); }
 
     public static string Hash(string path) {
       using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path))
@@ -177,14 +177,13 @@ namespace ZalbeTra {
       if (done == spec.downloadBytes) return;
       ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
       var request = (HttpWebRequest)WebRequest.Create(spec.url);
-      request.UserAgent = "Veldenor/0.4.108";
+      request.UserAgent = "Veldenor/" + Updater.CurrentVersion;
       request.Timeout = 30000; request.ReadWriteTimeout = 30000;
       // Loopback sources bypass the proxy.
       request.Proxy = new Uri(spec.url).IsLoopback || String.IsNullOrEmpty(proxy) ? null : new WebProxy(proxy);
       if (done > 0) request.AddRange(done);
       // Aborting the request on cancellation unblocks a pending GetResponse or Read.
-      Action abort = () => request.Abort();
-      using (cancel.Register(abort)) {
+      using (cancel.Register(() => request.Abort())) {
         cancel.ThrowIfCancellationRequested();
         using (var response = (HttpWebResponse)request.GetResponse()) {
           // A redirect that lands on plain HTTP outside loopback is refused.

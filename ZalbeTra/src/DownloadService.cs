@@ -61,14 +61,14 @@ static class DownloadService {
   // ffmpeg and node are found through Root\bin, put first on the child's PATH.
   internal static Process Start(string root, IEnumerable<string> args) {
     string bin = Path.Combine(root, "bin");
-    foreach (var name in new[] { "yt-dlp.exe", "ffmpeg.exe", "node.exe" }) Runnable(Path.Combine(bin, name));
+    foreach (var name in new[] { "yt-dlp.exe", "ffmpeg.exe", "node.exe" }) MakeRunnable(Path.Combine(bin, name));
     var info = new ProcessStartInfo(Path.Combine(bin, "yt-dlp.exe"), string.Join(" ", args.Select(Util.Quote))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
     info.EnvironmentVariables["PATH"] = bin + Path.PathSeparator + info.EnvironmentVariables["PATH"];
     return Process.Start(info);
   }
   // Components and installed files are written without the Unix execute bit; Windows has none to
   // set.
-  internal static void Runnable(string file) { if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists(file)) chmod(file, 493); }
+  internal static void MakeRunnable(string file) { if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists(file)) chmod(file, 493); }
   [DllImport("libc", SetLastError = true)] static extern int chmod(string path, int mode);
   // taskkill /T also ends the ffmpeg that yt-dlp started; elsewhere pkill -P ends the children
   // before their parent.

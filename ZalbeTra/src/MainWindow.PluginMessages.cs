@@ -16,7 +16,6 @@ namespace ZalbeTra {
     /// </summary>
     async void HandlePluginMessage(string json) {
       try {
-      string[] pluginInfo=null;
       string command, id;
       // Rejects payloads over 3 MiB before deserializing, so an oversized message never reaches
       // the JSON parser.
@@ -53,7 +52,7 @@ namespace ZalbeTra {
         SetMini(command=="mini");
         return;
       }
-      if(command=="window") { string win=Util.Str(raw,"action",""); if(win=="close") CloseRequested(); else if(win=="quit") Quit(); else if(win=="minimize") WindowState=FormWindowState.Minimized; else if(win=="maximize"){ToggleMaximize();PushPluginState();} return; }
+      if(command=="window") { string windowAction=Util.Str(raw,"action",""); if(windowAction=="close") CloseRequested(); else if(windowAction=="quit") Quit(); else if(windowAction=="minimize") WindowState=FormWindowState.Minimized; else if(windowAction=="maximize"){ToggleMaximize();PushPluginState();} return; }
       if(command=="resize") { int hit; if(int.TryParse(Util.Str(raw,"hit",""),out hit))BeginNativeResize(hit); return; }
       if(command=="hide") { HideToTray(); return; }
       if(command=="closeChoice") {
@@ -100,8 +99,8 @@ namespace ZalbeTra {
       // task has to be paused first.
       if(command=="choose") { var job=manager.Snapshot().FirstOrDefault(delegate(Download d){return d.Id==id;}); if(job==null||!TorrentInfo.IsBt(job)||!job.HasMetadata)throw new Exception("正在获取种子文件列表，请稍后再试"); if(new[]{"等待选文件","已暂停","失败","已完成"}.Contains(job.Status)==false)throw new Exception("请先暂停任务，再调整下载文件");PluginSend(new{@event="bt",job=PluginJob(job)});return; }
       if(command=="components") {
-        string[] componentInfo=await System.Threading.Tasks.Task.Run(delegate{return VideoTools.CheckAsync(manager.DataDirectory);}); pluginInfo=componentInfo;
-        PluginSend(new{@event="info",title="视频组件",lines=pluginInfo.Concat(new[]{"准备过程可暂停和继续；校验通过后才会使用组件。"}),action=new{label="网络设置",action="settings"}}); return;
+        string[] componentInfo=await System.Threading.Tasks.Task.Run(delegate{return VideoTools.Check(manager.DataDirectory);});
+        PluginSend(new{@event="info",title="视频组件",lines=componentInfo.Concat(new[]{"准备过程可暂停和继续；校验通过后才会使用组件。"}),action=new{label="网络设置",action="settings"}}); return;
       }
       if(command=="extensionHint") {
         if(preview)return; if(Util.Str(raw,"action","")=="open"){ExtensionPresence.Open();}
@@ -150,15 +149,15 @@ namespace ZalbeTra {
           int[] indices=((IEnumerable)indexArray).Cast<object>().Select(Convert.ToInt32).ToArray();
           // Accepts 1 to 100 distinct indices, each in range and marked selectable; for example
           // [0, 0] fails the distinct check.
-          if(indices.Length<1||indices.Length>100||indices.Distinct().Count()!=indices.Length||indices.Any(delegate(int index){return index<0||index>=playlistCatalog.entries.Length||!playlistCatalog.entries[index].selectable;}))throw new Exception("请勾选可下载的条目");
+          if(indices.Length<1||indices.Length>100||indices.Distinct().Count()!=indices.Length||indices.Any(delegate(int index){return index<0||index>=playlistCatalog.Entries.Count||!playlistCatalog.Entries[index].selectable;}))throw new Exception("请勾选可下载的条目");
           int collectionHeight=Convert.ToInt32(raw["height"]); bool collectionCategory=Convert.ToBoolean(raw["categorize"]); string collectionFolder=editorFolder; var collectionCatalog=playlistCatalog;
           // Takes clones of the chosen entries before the awaits below.
-          var collectionChosen=indices.Select(delegate(int index){return playlistCatalog.entries[index].Clone();}).ToArray();
+          var collectionChosen=indices.Select(delegate(int index){return playlistCatalog.Entries[index].Clone();}).ToArray();
           manager.Config.VideoHeight=collectionHeight;manager.Config.VideoKind=type;await System.Threading.Tasks.Task.Run(delegate{manager.Save();});
-          int adic=await System.Threading.Tasks.Task.Run(delegate{return manager.AddCollection(collectionCatalog, collectionChosen, collectionFolder, type, collectionCategory, false).Count;});
+          int added=await System.Threading.Tasks.Task.Run(delegate{return manager.AddCollection(collectionCatalog, collectionChosen, collectionFolder, type, collectionCategory, false).Count;});
           // The editor is cleared only if it is still the one the command came from.
           if(token==editorToken){editorToken="";editorInput=null;playlistCatalog=null;}
-          PluginNotice("已添加 "+adic+" 项任务","editor"); return;
+          PluginNotice("已添加 "+added+" 项任务","editor"); return;
         }
         if(command=="add") {
           // Rejects a confirmation from an editor that has been closed or replaced.
@@ -205,7 +204,7 @@ namespace ZalbeTra {
         }
         if(command=="uiLanguage") {
           // Any value other than auto, en or zh_CN is stored as auto.
-          string next=Util.Str(raw,"value","auto"); if(next!="auto"&&next!="en"&&next!="zh_CN")next="auto"; manager.Config.UiLanguage=next; await System.Threading.Tasks.Task.Run(delegate{manager.Save();}); PushPluginState(); return;
+          string language=Util.Str(raw,"value","auto"); if(language!="auto"&&language!="en"&&language!="zh_CN")language="auto"; manager.Config.UiLanguage=language; await System.Threading.Tasks.Task.Run(delegate{manager.Save();}); PushPluginState(); return;
         }
         if(command=="settingsSave") {
           var config=raw["config"] as Dictionary<string, object>; if(config==null)throw new Exception("设置内容无效");

@@ -80,10 +80,10 @@ public partial class Manager {
     string proxy = ProxyUrl, folder = Util.OutputFolder(job, null), record = Path.Combine(DataDirectory, "media", job.Id + ".file"), error = null;
     // An audio task works in a folder of its own: in the task's folder yt-dlp would take a finished
     // video of the same name as already downloaded and delete it once the sound is extracted.
-    string work = job.Kind == "audio" ? Path.Combine(DataDirectory, "media", job.Id) : folder;
-    Directory.CreateDirectory(folder); Directory.CreateDirectory(work); Directory.CreateDirectory(Path.GetDirectoryName(record)); File.Delete(record);
+    string workFolder = job.Kind == "audio" ? Path.Combine(DataDirectory, "media", job.Id) : folder;
+    Directory.CreateDirectory(folder); Directory.CreateDirectory(workFolder); Directory.CreateDirectory(Path.GetDirectoryName(record)); File.Delete(record);
     var args = new List<string> { "--ignore-config", "--no-playlist", "--encoding", "utf-8", "--newline", "--continue", "--progress-template", ProgressTemplate,
-      "--ffmpeg-location", Path.Combine(Root, "bin", "ffmpeg.exe"), "-o", Path.Combine(work.Replace("%", "%%"), "%(title)s.%(ext)s"),
+      "--ffmpeg-location", Path.Combine(Root, "bin", "ffmpeg.exe"), "-o", Path.Combine(workFolder.Replace("%", "%%"), "%(title)s.%(ext)s"),
       "--write-thumbnail", "--convert-thumbnails", "jpg", "-o", "thumbnail:" + Path.Combine(DataDirectory.Replace("%", "%%"), "media", job.Id + ".%(ext)s"),
       // --print would silence the [Merger]-style lines, so the final path goes to a file.
       "--print-to-file", "after_move:filepath", record };
@@ -113,12 +113,12 @@ public partial class Manager {
     string path = File.Exists(record) ? File.ReadAllLines(record).LastOrDefault(l => l.Length > 0) : null;
     File.Delete(record);
     if (path == null || !File.Exists(path)) throw new Exception("视频下载失败：yt-dlp 没有给出下载的文件");
-    if (work == folder) return path;
+    if (workFolder == folder) return path;
     // The mp3 joins the folder; an mp3 of its name already there stays and stands for it, as
     // yt-dlp's own "already downloaded" would.
     string target = Path.Combine(folder, Path.GetFileName(path));
     if (!File.Exists(target)) File.Move(path, target);
-    Directory.Delete(work, true);
+    Directory.Delete(workFolder, true);
     return target;
   }
   // Ends the yt-dlp process (and its ffmpeg) or the component preparation and waits for the run;

@@ -358,7 +358,7 @@ namespace ZalbeTra {
         return true;
       }
       string state = Util.Str(s, "status", "");
-      var files = ((s.ContainsKey("files") ? s["files"] as IEnumerable : null) ?? new object[0]).Cast<object>().OfType<Dictionary<string, object>>().ToList();
+      var files = ((s.ContainsKey("files") ? s["files"] as IEnumerable : null) ?? new object[0]).OfType<Dictionary<string, object>>().ToList();
       bool ended = state == "complete" || state == "error" || state == "removed", changed = ended;
       lock (gate) {
         if (job.Gid != gid) return false;
@@ -446,7 +446,7 @@ namespace ZalbeTra {
       ariaSecret = NewId() + NewId();
       string args = "--enable-rpc --rpc-listen-port=" + ariaPort + " --rpc-secret=" + ariaSecret + " --rpc-listen-all=false --rpc-save-upload-metadata=false --quiet=true" +
         " --max-concurrent-downloads=1000 --max-overall-upload-limit=" + Config.BtUploadKiB + "K --stop-with-process=" + Process.GetCurrentProcess().Id;
-      DownloadService.Runnable(Path.Combine(Root, "bin", "aria2c.exe"));
+      DownloadService.MakeRunnable(Path.Combine(Root, "bin", "aria2c.exe"));
       aria = Process.Start(new ProcessStartInfo(Path.Combine(Root, "bin", "aria2c.exe"), args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = DataDirectory });
       for (int i = 0; ; i++) {
         try { AriaCall("aria2.getVersion"); return; } catch (Exception) {

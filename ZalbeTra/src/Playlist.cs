@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using System.Web.Script.Serialization;
 namespace ZalbeTra {
 /// <summary>
 /// A playlist read from yt-dlp's flat-playlist JSON; the page receives Title, PlaylistTarget and
@@ -10,8 +9,6 @@ namespace ZalbeTra {
 public class PlaylistCatalog {
   public string Title, PlaylistTarget;
   public List<PlaylistEntry> Entries = new List<PlaylistEntry>();
-  // The same entries as an array, so both shapes the callers use always agree.
-  [ScriptIgnore] public PlaylistEntry[] entries { get { return Entries.ToArray(); } }
 }
 public class PlaylistEntry {
   public string Title, Url;

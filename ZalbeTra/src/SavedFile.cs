@@ -79,8 +79,7 @@ static class Routes {
   /// links are taken, as the batch dialog says.
   /// </summary>
   public static List<string> SplitBatch(string text){
-    var links=(text??"").Split(new[]{"\r\n","\n","\r"},StringSplitOptions.None).Select(l=>l.Trim()).Where(l=>l.Length>0).Distinct(StringComparer.Ordinal).Take(100).ToList();
-    return links;
+    return (text??"").Split(new[]{"\r\n","\n","\r"},StringSplitOptions.None).Select(l=>l.Trim()).Where(l=>l.Length>0).Distinct(StringComparer.Ordinal).Take(100).ToList();
   }
 }
 }

@@ -42,7 +42,7 @@ public static class TransferData {
  /// <summary>
  /// Rounds up, e.g. 1000 bytes left at 300/s gives 4 seconds.
  /// </summary>
- public static long Estimate(long total,long done,long speed){ if(total<0||done<0||done>total||speed<=0)return -1; double eta=Math.Ceiling((double)(total-done)/speed); return eta<(double)long.MaxValue?(long)eta:-1; }
+ public static long Estimate(long total,long done,long speed){ if(total<0||done<0||done>total||speed<=0)return -1; double eta=Math.Ceiling((double)(total-done)/speed); return eta<long.MaxValue?(long)eta:-1; }
  /// <summary>
  /// Divides by 1024 up to PiB, e.g. 1536 gives "1.5 KiB"; bytes are shown without decimals.
  /// </summary>

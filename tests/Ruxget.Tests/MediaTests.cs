@@ -153,7 +153,7 @@ public class MediaTests : IDisposable {
       Assert.Equal("失败", failed.Status);
       Assert.Equal("组件校验失败，未安装或运行。请检查网络后重试", failed.Error);
       Assert.False(File.Exists(Path.Combine(root, "bin", "ffmpeg.exe")));
-      Assert.Equal(new[] { "yt-dlp.exe debian：已就绪", "ffmpeg.exe debian：首次使用时准备", "node.exe debian：首次使用时准备" }, VideoTools.CheckAsync(m.DataDirectory));
+      Assert.Equal(new[] { "yt-dlp.exe debian：已就绪", "ffmpeg.exe debian：首次使用时准备", "node.exe debian：首次使用时准备" }, VideoTools.Check(m.DataDirectory));
     }
   }
 
@@ -168,13 +168,13 @@ public class MediaTests : IDisposable {
       Assert.Equal("测试列表", catalog.Title);
       Assert.Equal(host + "feed.xml", catalog.PlaylistTarget);
       Assert.Equal(new[] { "第一集", "Second" }, catalog.Entries.Select(e => e.Title));
-      Assert.Equal(new double?[] { 1.0, null }, catalog.entries.Select(e => e.Duration));
-      Assert.True(catalog.entries.All(e => e.selectable));
+      Assert.Equal(new double?[] { 1.0, null }, catalog.Entries.Select(e => e.Duration));
+      Assert.True(catalog.Entries.All(e => e.selectable));
       Assert.Equal("正在读取列表…", messages.Last());
       lock (files) Assert.Contains(host + "feed.xml", asked);
       Assert.Null(DownloadService.Catalog(root, host + "clip.mp4", "", CancellationToken.None));
       Assert.Throws<NotSupportedException>(() => DownloadService.Catalog(root, host + "plain.html", "", CancellationToken.None));
-      var added = m.AddCollection(catalog, catalog.entries.Select(e => e.Clone()).ToArray(), root, "audio", false, false);
+      var added = m.AddCollection(catalog, catalog.Entries.Select(e => e.Clone()).ToArray(), root, "audio", false, false);
       Assert.Equal(new[] { "第一集", "Second" }, added.Select(j => j.Title));
       Assert.All(added, j => Assert.Equal("audio", j.Kind));
     }
