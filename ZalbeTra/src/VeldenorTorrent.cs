@@ -129,22 +129,22 @@ namespace ZalbeTra {
       // Both name fields are checked even though only one is used, so a bad plain name is never
       // passed over just because a UTF-8 name is present.
       if (Get(info, "name") != null) Part(Get(info, "name")); if (Get(info, "name.utf-8") != null) Part(Get(info, "name.utf-8"));
-      var root_name = Part(Get(info, "name.utf-8") ?? Get(info, "name"));
+      var rootName = Part(Get(info, "name.utf-8") ?? Get(info, "name"));
       var files = new List<TorrentFileInfo>();
-      var file_list = Get(info, "files") as List<object>;
+      var fileList = Get(info, "files") as List<object>;
       // Any "l" in attr marks a symbolic link, both on the single-file info and on each entry.
       if (Get(info, "attr") is byte[] && Text(Get(info, "attr")).Contains("l")) throw new Exception("不支持符号链接种子");
-      if (file_list == null) files.Add(new TorrentFileInfo { Index = 1, Path = root_name, Length = Length(Get(info, "length")) });
+      if (fileList == null) files.Add(new TorrentFileInfo { Index = 1, Path = rootName, Length = Length(Get(info, "length")) });
       else {
-        if (file_list.Count == 0 || file_list.Count > 3000) throw new Exception("种子文件数量必须在 1–3000 之间");
-        foreach (var entry_object in file_list) {
-          var entry = entry_object as Dictionary<string, object>;
+        if (fileList.Count == 0 || fileList.Count > 3000) throw new Exception("种子文件数量必须在 1–3000 之间");
+        foreach (var item in fileList) {
+          var entry = item as Dictionary<string, object>;
           if (entry == null || (Get(entry, "attr") is byte[] && Text(Get(entry, "attr")).Contains("l"))) throw new Exception("种子文件条目无效或包含符号链接");
           // Both path forms are validated for the same reason, before the preferred one is chosen.
           foreach (var key in new[] { "path", "path.utf-8" }) if (Get(entry, key) != null) { var raw = Get(entry, key) as List<object>; if (raw == null || raw.Count == 0 || raw.Count > 24) throw new Exception("种子文件路径无效"); foreach (var part in raw) Part(part); }
           var parts = (Get(entry, "path.utf-8") ?? Get(entry, "path")) as List<object>;
           if (parts == null || parts.Count == 0 || parts.Count > 24) throw new Exception("种子文件路径无效");
-          files.Add(new TorrentFileInfo { Index = files.Count + 1, Path = root_name + "/" + string.Join("/", parts.Select(Part)), Length = Length(Get(entry, "length")) });
+          files.Add(new TorrentFileInfo { Index = files.Count + 1, Path = rootName + "/" + string.Join("/", parts.Select(Part)), Length = Length(Get(entry, "length")) });
         }
       }
       var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -160,19 +160,19 @@ namespace ZalbeTra {
       // The checked addition turns overflow of the summed lengths into a readable error instead of
       // a wrapped negative total.
       long total = 0; try { foreach (var file in files) total = checked(total + file.Length); } catch (OverflowException) { throw new Exception("种子总大小超出支持范围"); }
-      long piece_length = Length(Get(info, "piece length"));
+      long pieceLength = Length(Get(info, "piece length"));
       var pieces = (byte[])Get(info, "pieces");
       // The piece count must equal the rounded-up total divided by the piece length. For example,
       // a total of 1000 with a piece length of 256 gives 999 / 256 + 1 = 4 pieces, so 80 bytes of
       // pieces. A zero total is rejected here.
-      if (total <= 0 || piece_length <= 0 || pieces.Length % 20 != 0 || pieces.Length / 20 != (total - 1) / piece_length + 1) throw new Exception("种子数据块信息与文件大小不一致");
+      if (total <= 0 || pieceLength <= 0 || pieces.Length % 20 != 0 || pieces.Length / 20 != (total - 1) / pieceLength + 1) throw new Exception("种子数据块信息与文件大小不一致");
       var privateValue = Get(info, "private"); if (privateValue != null && (!(privateValue is long) || (long)privateValue < 0 || (long)privateValue > 1)) throw new Exception("种子的私有标记无效");
       using (var sha1 = SHA1.Create()) {
         // The info hash is taken over the exact bytes of the info value as read, not a
         // re-encoding, so it matches what other clients compute even if the source dictionary is
         // not in canonical order.
         var hash = sha1.ComputeHash(bytes, reader.InfoStart, reader.InfoEnd - reader.InfoStart);
-        return new TorrentInfo { Name = root_name, Hash = Hex(hash), Files = files.ToArray(), Total = total, Private = privateValue != null && (long)privateValue == 1 };
+        return new TorrentInfo { Name = rootName, Hash = Hex(hash), Files = files.ToArray(), Total = total, Private = privateValue != null && (long)privateValue == 1 };
       }
     }
 
@@ -237,10 +237,10 @@ namespace ZalbeTra {
             if (raw == null || raw.Length > 256) throw new Exception("种子字段无效");
             var key = TorrentInfo.Text(raw);
             if (map.ContainsKey(key)) throw new Exception("种子存在重复字段");
-            int value_start = At; var value = Read(depth + 1);
+            int valueStart = At; var value = Read(depth + 1);
             // Only the top-level "info" key sets the span; an "info" key nested deeper is ignored,
             // and a later duplicate is rejected above.
-            if (depth == 0 && key == "info") { InfoStart = value_start; InfoEnd = At; }
+            if (depth == 0 && key == "info") { InfoStart = valueStart; InfoEnd = At; }
             map.Add(key, value);
           }
           if (At++ >= bytes.Length) throw new Exception("种子字典损坏"); return map;
