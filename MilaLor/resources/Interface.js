@@ -198,15 +198,15 @@
   }
 
   function showInfo(title, lines, action) {
-    var box = $("info");
+    var dialog = $("info");
     // The info's action button posts its action as a command, such as "repair" or "settings".
     $("infoAction").hidden = !action;
     if (action) { $("infoAction").textContent = action.label; $("infoAction").setAttribute("data-command", action.action); }
-    box.querySelector("h2").textContent = title || "";
-    var body = box.querySelector(".lines");
+    dialog.querySelector("h2").textContent = title || "";
+    var body = dialog.querySelector(".lines");
     body.textContent = "";
     (lines || []).forEach(function (line) { body.appendChild(element("p", null, line)); });
-    box.hidden = false;
+    dialog.hidden = false;
   }
 
   web.addEventListener("message", function (event) {

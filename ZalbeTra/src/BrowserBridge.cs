@@ -54,7 +54,7 @@ static class BrowserBridge {
       if(Updater.Busy())throw new Exception("桌面版正在更新，请几秒后再试");
       if(Util.Str(input,"action","")=="ping"){
         var settings=new Settings();try{var file=Path.Combine(Util.Root,"data","settings.json");if(File.Exists(file))settings=Util.Json().Deserialize<Settings>(Util.SettingsText(File.ReadAllText(file)))??settings;}catch{}
-        WriteFrame(Console.OpenStandardOutput(),Encoding.UTF8.GetBytes(Util.Json().Serialize(new{ok=true,version="0.4.108",nativeMessaging=true,localOpen=true,maxFrameProtocol=2,folder=settings.Folder,followBrowser=settings.FollowBrowser})));return 0;
+        WriteFrame(Console.OpenStandardOutput(),Encoding.UTF8.GetBytes(Util.Json().Serialize(new{ok=true,version=Updater.CurrentVersion,nativeMessaging=true,localOpen=true,maxFrameProtocol=2,folder=settings.Folder,followBrowser=settings.FollowBrowser})));return 0;
       }
       if(Util.Str(input,"action","")=="netdiskSeal"||Util.Str(input,"action","")=="netdiskOpen"){
         string value=Util.Str(input,"value","");if(Util.Str(input,"provider","")!="baidu"||value.Length<1||value.Length>16384||value.Any(char.IsControl))throw new Exception("网盘授权信息无效");
@@ -71,24 +71,23 @@ static class BrowserBridge {
       }
       // With no mutex there is no desktop process, so status is answered from tasks.json without
       // starting one.
-      if(action=="status"){Mutex bootstrap;if(!Mutex.TryOpenExisting(@"Local\"+Util.PipeName,out bootstrap)){WriteFrame(Console.OpenStandardOutput(),Encoding.UTF8.GetBytes(Util.Json().Serialize(StatusFromDisk(input))));return 0;}}
+      if(action=="status"){Mutex instance;if(!Mutex.TryOpenExisting(@"Local\"+Util.PipeName,out instance)){WriteFrame(Console.OpenStandardOutput(),Encoding.UTF8.GetBytes(Util.Json().Serialize(StatusFromDisk(input))));return 0;}}
       if(!new[] { "add","takeover","netdisk","netdiskFolder","show","status","forget" }.Contains(action))throw new Exception("不支持的浏览器操作");
       if(action=="add"||action=="takeover")Util.Url(Util.Str(input,"url",""));
       using(var pipe=new NamedPipeClientStream(".",Util.PipeName,PipeDirection.InOut)){
         // If the named mutex exists, the desktop app is already up or still starting. It gets a 10
         // s connect window; otherwise 300 ms is enough to decide it must be launched.
-        Mutex instance;bool initializing=Mutex.TryOpenExisting(@"Local\"+Util.PipeName,out instance);if(instance!=null)instance.Dispose();
+        Mutex instance;bool appRunning=Mutex.TryOpenExisting(@"Local\"+Util.PipeName,out instance);if(instance!=null)instance.Dispose();
         try{
           // Status waits 3 s and never launches the app, because the toolbar polls it often.
-          pipe.Connect(action=="status"?3000:initializing?10000:300);
+          pipe.Connect(action=="status"?3000:appRunning?10000:300);
         }catch(TimeoutException){
-          if(initializing&&action!="status")throw new Exception("桌面版正忙，请稍后");
+          if(appRunning&&action!="status")throw new Exception("桌面版正忙，请稍后");
           if(action=="status")throw new Exception("桌面版正忙，请稍后");
-          var exe=Application.ExecutablePath;
           // Quiet adds of these kinds and the non-interactive actions start the app with
           // --background, so no window pops up.
           var argsText=action=="netdisk"||action=="takeover"||action=="forget"||(action=="add"&&new[]{"file","video","audio","tracks"}.Contains(Util.Str(input,"kind",""))&&Util.Str(input,"quiet","").Equals("true",StringComparison.OrdinalIgnoreCase))?"--background":"";
-          Process.Start(new ProcessStartInfo(exe,argsText){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=Util.Root});
+          Process.Start(new ProcessStartInfo(Application.ExecutablePath,argsText){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=Util.Root});
           pipe.Connect(10000);
         }
         WriteFrame(pipe,bytes);

@@ -25,11 +25,11 @@ namespace ZalbeTra {
     private readonly Button pause;
     private readonly Button resume;
     private readonly Button choose;
-    private readonly Button fileView = new QuietButton();
+    private readonly Button viewToggle = new QuietButton();
     private readonly Timer timer = new Timer();
     private bool busy;
     private bool showFiles = true;
-    private static readonly Color Blue = Color.FromArgb(62, 90, 44), Ink = Color.FromArgb(42, 53, 32), Muted = Color.FromArgb(106, 108, 85), Wash = Color.FromArgb(237, 232, 217), Line = Color.FromArgb(226, 220, 201);
+    private static readonly Color Accent = Color.FromArgb(62, 90, 44), Ink = Color.FromArgb(42, 53, 32), Muted = Color.FromArgb(106, 108, 85), Wash = Color.FromArgb(237, 232, 217), Line = Color.FromArgb(226, 220, 201);
 
     public DownloadDetailsWindow(Manager owner, string id) {
       manager = owner; jobId = id;
@@ -44,7 +44,7 @@ namespace ZalbeTra {
 
       var top = new Panel { Dock = DockStyle.Top, Height = 88, Padding = new Padding(26,20,26,8) };
       name.Dock=DockStyle.Top; name.Height=34; name.Font = new Font(Font.FontFamily, 13f, FontStyle.Bold); name.AutoEllipsis=true; top.Controls.Add(name);
-      state.Dock=DockStyle.Bottom; state.Height=25; state.ForeColor=Blue; state.AutoEllipsis=true; top.Controls.Add(state);
+      state.Dock=DockStyle.Bottom; state.Height=25; state.ForeColor=Accent; state.AutoEllipsis=true; top.Controls.Add(state);
       var meta = new TableLayoutPanel { Dock=DockStyle.Top, Height=72, Padding=new Padding(26,2,26,6), ColumnCount=3, RowCount=2 };
       meta.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 64)); meta.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); meta.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 66));
       meta.RowStyles.Add(new RowStyle(SizeType.Percent, 50)); meta.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
@@ -65,21 +65,21 @@ namespace ZalbeTra {
       for(int i=0;i<6;i++){ var cell=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty}; cell.Controls.Add(new Label{Text=titles[i],Dock=DockStyle.Top,Height=23,ForeColor=Muted,Font=new Font(Font.FontFamily,8.5f)}); values[i]=new Label{Dock=DockStyle.Bottom,Height=36,Font=new Font(Font.FontFamily,12f),AutoEllipsis=true,Text="未知"}; cell.Controls.Add(values[i]); stats.Controls.Add(cell,i%3,i/3); }
 
       var progressPanel=new Panel{Dock=DockStyle.Top,Height=62,Padding=new Padding(26,3,26,0)};
-      percent.Dock=DockStyle.Top; percent.Height=23; percent.ForeColor=Blue; percent.Font=new Font(Font.FontFamily,10f,FontStyle.Bold); progressPanel.Controls.Add(percent);
+      percent.Dock=DockStyle.Top; percent.Height=23; percent.ForeColor=Accent; percent.Font=new Font(Font.FontFamily,10f,FontStyle.Bold); progressPanel.Controls.Add(percent);
       progress.Dock=DockStyle.Bottom; progress.Height=28; progressPanel.Controls.Add(progress);
       scope.Dock=DockStyle.Bottom; scope.Height=17; scope.ForeColor=Muted; scope.Font=new Font(Font.FontFamily,8f); scope.AutoEllipsis=true; progressPanel.Controls.Add(scope);
       var segmentHeader=new Panel{Dock=DockStyle.Top,Height=58,Padding=new Padding(26,6,26,0)}; segmentHeader.Controls.Add(new Label{Text="分段进度",Font=new Font(Font.FontFamily,11f,FontStyle.Bold),Dock=DockStyle.Top,Height=26});
       segmentNote.Dock=DockStyle.Bottom; segmentNote.Height=28; segmentNote.ForeColor=Muted; segmentNote.Font=new Font(Font.FontFamily,8.5f); segmentNote.AutoEllipsis=true; segmentHeader.Controls.Add(segmentNote);
-      fileView.Text="查看分段"; fileView.SetBounds(26,4,110,26); fileView.FlatStyle=FlatStyle.Flat; fileView.FlatAppearance.BorderColor=Line;
+      viewToggle.Text="查看分段"; viewToggle.SetBounds(26,4,110,26); viewToggle.FlatStyle=FlatStyle.Flat; viewToggle.FlatAppearance.BorderColor=Line;
       // Keeps the toggle button 136 px from the right edge, but never further left than the 26 px
       // padding.
-      segmentHeader.SizeChanged += delegate { fileView.Left=Math.Max(26,segmentHeader.ClientSize.Width-136); };
-      fileView.Click += delegate { showFiles=!showFiles; RefreshInfo(); };
-      segmentHeader.Controls.Add(fileView);
-      fileView.BringToFront();
+      segmentHeader.SizeChanged += delegate { viewToggle.Left=Math.Max(26,segmentHeader.ClientSize.Width-136); };
+      viewToggle.Click += delegate { showFiles=!showFiles; RefreshInfo(); };
+      segmentHeader.Controls.Add(viewToggle);
+      viewToggle.BringToFront();
       var mapPanel=new Panel{Dock=DockStyle.Top,Height=30,Padding=new Padding(26,0,26,0)}; map.Dock=DockStyle.Fill; mapPanel.Controls.Add(map);
       var gridPanel=new Panel{Dock=DockStyle.Fill,Padding=new Padding(26,0,26,0)};
-      grid.Dock=DockStyle.Fill; grid.ReadOnly=true; grid.AllowUserToAddRows=false; grid.AllowUserToDeleteRows=false; grid.AllowUserToResizeRows=false; grid.RowHeadersVisible=false; grid.MultiSelect=false; grid.SelectionMode=DataGridViewSelectionMode.FullRowSelect; grid.BorderStyle=BorderStyle.None; grid.BackgroundColor=Color.FromArgb(244,240,228); grid.CellBorderStyle=DataGridViewCellBorderStyle.SingleHorizontal; grid.GridColor=Line; grid.EnableHeadersVisualStyles=false; grid.ColumnHeadersHeight=34; grid.ColumnHeadersHeightSizeMode=DataGridViewColumnHeadersHeightSizeMode.DisableResizing; grid.RowTemplate.Height=32; grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill; grid.ColumnHeadersDefaultCellStyle=new DataGridViewCellStyle{BackColor=Wash,ForeColor=Muted,SelectionBackColor=Wash,Padding=new Padding(8,0,0,0)}; grid.DefaultCellStyle=new DataGridViewCellStyle{BackColor=Color.FromArgb(244,240,228),ForeColor=Color.FromArgb(42,53,32),Padding=new Padding(8,0,0,0),SelectionBackColor=Color.FromArgb(230,235,210),SelectionForeColor=Ink};
+      grid.Dock=DockStyle.Fill; grid.ReadOnly=true; grid.AllowUserToAddRows=false; grid.AllowUserToDeleteRows=false; grid.AllowUserToResizeRows=false; grid.RowHeadersVisible=false; grid.MultiSelect=false; grid.SelectionMode=DataGridViewSelectionMode.FullRowSelect; grid.BorderStyle=BorderStyle.None; grid.BackgroundColor=Color.FromArgb(244,240,228); grid.CellBorderStyle=DataGridViewCellBorderStyle.SingleHorizontal; grid.GridColor=Line; grid.EnableHeadersVisualStyles=false; grid.ColumnHeadersHeight=34; grid.ColumnHeadersHeightSizeMode=DataGridViewColumnHeadersHeightSizeMode.DisableResizing; grid.RowTemplate.Height=32; grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill; grid.ColumnHeadersDefaultCellStyle=new DataGridViewCellStyle{BackColor=Wash,ForeColor=Muted,SelectionBackColor=Wash,Padding=new Padding(8,0,0,0)}; grid.DefaultCellStyle=new DataGridViewCellStyle{BackColor=Color.FromArgb(244,240,228),ForeColor=Ink,Padding=new Padding(8,0,0,0),SelectionBackColor=Color.FromArgb(230,235,210),SelectionForeColor=Ink};
       foreach(string column in new[]{"分段","文件位置","已完成","分段大小","进度","状态"}) grid.Columns.Add(column,column);
       float[] widths={7,26,17,17,13,20}; for(int i=0;i<widths.Length;i++){grid.Columns[i].FillWeight=widths[i]; grid.Columns[i].SortMode=DataGridViewColumnSortMode.NotSortable;} grid.Columns[0].MinimumWidth=46;
       empty.Dock=DockStyle.Fill; empty.TextAlign=ContentAlignment.MiddleCenter; empty.ForeColor=Muted;
@@ -89,7 +89,7 @@ namespace ZalbeTra {
       notice.Dock=DockStyle.Top; notice.Height=34; notice.AutoEllipsis=true; notice.ForeColor=Muted; notice.Font=new Font(Font.FontFamily,8.5f); controls.Controls.Add(notice);
       var actions=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=38,FlowDirection=FlowDirection.RightToLeft,WrapContents=false};
       var close=ActionButton("关闭详情", false); pause=ActionButton("暂停"); resume=ActionButton("继续 / 重试",true); choose=ActionButton("选择文件", false);
-      choose.Click += delegate { using(var files=new TorrentSelectionWindow(manager, jobId)) files.ShowDialog(this); RefreshInfo(); };
+      choose.Click += delegate { using(var chooser=new TorrentSelectionWindow(manager, jobId)) chooser.ShowDialog(this); RefreshInfo(); };
       close.Click += delegate { Close(); };
       pause.Click += async delegate { await Operate(false); };
       resume.Click += async delegate { await Operate(true); };
@@ -106,7 +106,7 @@ namespace ZalbeTra {
       RefreshInfo(); timer.Start();
     }
 
-    private Button ActionButton(string text, bool primary=false){ return new QuietButton{Text=text,Width=112,Height=34,Margin=new Padding(8,0,0,0),FlatStyle=FlatStyle.Flat,BackColor=primary?Blue:Color.FromArgb(244,240,228),ForeColor=primary?Color.FromArgb(247,244,234):Ink,FlatAppearance={BorderColor=Line,BorderSize=primary?0:1}}; }
+    private Button ActionButton(string text, bool primary=false){ return new QuietButton{Text=text,Width=112,Height=34,Margin=new Padding(8,0,0,0),FlatStyle=FlatStyle.Flat,BackColor=primary?Accent:Color.FromArgb(244,240,228),ForeColor=primary?Color.FromArgb(247,244,234):Ink,FlatAppearance={BorderColor=Line,BorderSize=primary?0:1}}; }
     private void ShowError(Exception ex){ if(!IsDisposed) MessageBox.Show(this, ex.Message, "Ruxget", MessageBoxButtons.OK, MessageBoxIcon.Information); }
     private async Task Operate(bool start){
       if(busy) return; busy = true; pause.Enabled=resume.Enabled=false;
@@ -123,12 +123,12 @@ namespace ZalbeTra {
       if(job==null) { pause.Enabled=resume.Enabled=choose.Enabled=false; notice.Text="任务记录已移除，窗口保留最后一次信息。"; timer.Stop(); return; }
       var t = job.Transfer ?? new TransferInfo();
       bool active=job.Status=="下载中"; bool bt=TorrentInfo.IsBt(job);
-      fileView.Visible=bt; fileView.Text=showFiles?"查看分段":"查看文件";
+      viewToggle.Visible=bt; viewToggle.Text=showFiles?"查看分段":"查看文件";
       // Choosing files needs torrent metadata and a status in which the selection can change; the
       // button is also disabled while a pause or resume is in progress.
       choose.Visible=bt; choose.Enabled = !busy && bt && job.HasMetadata && new[]{"等待选文件","已暂停","失败","已完成"}.Contains(job.Status);
       name.Text=job.Title; state.Text=job.Status+((active || job.Status=="准备组件") && !string.IsNullOrEmpty(job.Stage) ? " · "+job.Stage : "");
-      state.ForeColor=job.Status=="失败" ? Color.FromArgb(164,80,42) : job.Status=="已完成" ? Color.FromArgb(78,97,20) : Blue;
+      state.ForeColor=job.Status=="失败" ? Color.FromArgb(164,80,42) : job.Status=="已完成" ? Color.FromArgb(78,97,20) : Accent;
       // Assigning Text only on change keeps the caret and selection in the read-only boxes, so a
       // user copying part of the address is not interrupted by each refresh.
       if(source.Text!=job.Url) source.Text=job.Url;
@@ -198,8 +198,8 @@ namespace ZalbeTra {
       // disabled on their own.
       pause.Enabled=!busy && new[]{"下载中","等待下载","排队中","准备组件","等待节点"}.Contains(job.Status);
       resume.Enabled=!busy && (job.Status=="已暂停" || job.Status=="失败" || job.Status=="等待节点");
-      pause.BackColor=pause.Enabled?Blue:Color.FromArgb(244,240,228); pause.ForeColor=pause.Enabled?Color.FromArgb(247,244,234):Muted;
-      resume.BackColor=resume.Enabled?Blue:Color.FromArgb(244,240,228); resume.ForeColor=resume.Enabled?Color.FromArgb(247,244,234):Muted;
+      pause.BackColor=pause.Enabled?Accent:Color.FromArgb(244,240,228); pause.ForeColor=pause.Enabled?Color.FromArgb(247,244,234):Muted;
+      resume.BackColor=resume.Enabled?Accent:Color.FromArgb(244,240,228); resume.ForeColor=resume.Enabled?Color.FromArgb(247,244,234):Muted;
     }
   }
 }

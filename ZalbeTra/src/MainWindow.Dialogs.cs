@@ -20,15 +20,15 @@ public partial class MainWindow : Form {
             if (job.Status == "等待选文件") taskMenu.Items.Add("选择 BT 文件", null, (s, e) => ChooseBt(job.Id));
         }
         if (selected.Any(CanPause)) {
-            // Selected applies the action only to selected jobs that pass the predicate, so a
+            // ForEachSelected applies the action only to selected jobs that pass the predicate, so a
             // mixed selection pauses just the pausable ones. Items are disabled while a batch add
             // is running.
-            var pause = taskMenu.Items.Add("暂停\u3000Space", null, (s, e) => Selected(job0 => manager.Pause(job0.Id), CanPause));
-            pause.Enabled = !batchBusy;
+            var pauseItem = taskMenu.Items.Add("暂停\u3000Space", null, (s, e) => ForEachSelected(j => manager.Pause(j.Id), CanPause));
+            pauseItem.Enabled = !batchBusy;
         }
         if (selected.Any(CanResume)) {
-            var resume = taskMenu.Items.Add("继续 / 重试\u3000Space", null, (s, e) => Selected(job0 => manager.Resume(job0.Id), CanResume));
-            resume.Enabled = !batchBusy;
+            var resumeItem = taskMenu.Items.Add("继续 / 重试\u3000Space", null, (s, e) => ForEachSelected(j => manager.Resume(j.Id), CanResume));
+            resumeItem.Enabled = !batchBusy;
         }
         if (selected.Length == 1) {
             taskMenu.Items.Add("打开文件夹", null, (s, e) => OpenFolder());
@@ -36,8 +36,8 @@ public partial class MainWindow : Form {
         }
         if (selected.Any(CanForget)) {
             taskMenu.Items.Add(new ToolStripSeparator());
-            var forget = taskMenu.Items.Add("移除记录（保留文件）", null, (s, e) => Selected(job0 => manager.Forget(job0.Id, false), CanForget));
-            forget.Enabled = !batchBusy;
+            var forgetItem = taskMenu.Items.Add("移除记录（保留文件）", null, (s, e) => ForEachSelected(j => manager.Forget(j.Id, false), CanForget));
+            forgetItem.Enabled = !batchBusy;
         }
     }
     void PaintCell(object sender, DataGridViewCellPaintingEventArgs e) {
@@ -67,13 +67,13 @@ public partial class MainWindow : Form {
         }
         bool audio = job.Kind == "audio", video = job.Kind == "video" || job.Kind == "tracks", bt = TorrentInfo.IsBt(job), done = job.Status == "已完成";
         var badge = new Rectangle(cell.Left + Ui(16), cell.Top + Ui(18), Ui(34), Ui(34));
-        Rounded(g, Color.FromArgb(237, 232, 217), badge, Ui(9));
+        Rounded(g, Wash, badge, Ui(9));
         string tag = bt ? "BT" : audio ? "MP3" : video ? "视频" : Path.GetExtension(job.Title).TrimStart('.').ToUpperInvariant();
         // The badge fits at most four characters. A missing extension or a longer one falls back
         // to a generic label.
         if (tag.Length == 0 || tag.Length > 4) tag = "文件";
         using (var badgeFont = new Font(Font.FontFamily, 7.5f, FontStyle.Bold))
-            TextRenderer.DrawText(g, tag, badgeFont, badge, Blue, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(g, tag, badgeFont, badge, Accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         Rectangle action = RowActionBounds(cell), more = RowMoreBounds(cell);
         // The title ends Ui(12) before the action button. Math.Max keeps the width at least 1 when
         // the cell is too narrow.
@@ -102,7 +102,7 @@ public partial class MainWindow : Form {
         // The button label follows the same priority the row click uses: choose files, then
         // resume, then pause, then details.
         string btn = job.Status == "等待选文件" ? "选文件" : CanResume(job) ? "继续" : CanPause(job) ? "暂停" : "详情";
-        TextRenderer.DrawText(g, btn, Font, action, batchBusy ? Muted : Blue, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+        TextRenderer.DrawText(g, btn, Font, action, batchBusy ? Muted : Accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         TextRenderer.DrawText(g, "···", Font, more, Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         string stage = job.Status;
         // While a task is active, the finer-grained Stage text replaces the coarse status when it
@@ -118,14 +118,14 @@ public partial class MainWindow : Form {
             TextRenderer.DrawText(g, percent, small, new Rectangle(cell.Right - Ui(70), cell.Top + Ui(66), Ui(52), Ui(18)), Muted, TextFormatFlags.Right | TextFormatFlags.SingleLine);
         }
         var barTrack = new Rectangle(textX, cell.Top + Ui(87), Math.Max(1, cell.Width - Ui(80)), Ui(4));
-        Rounded(g, Color.FromArgb(226, 220, 201), barTrack, Math.Max(1, Ui(2)));
+        Rounded(g, Line, barTrack, Math.Max(1, Ui(2)));
         if (knownProgress && job.Progress > 0) {
             var bar = barTrack;
             // The bar fill is the track width times the progress percentage, with progress capped
             // at 100. For example, a 400 px track at 37.5 gives 150 px. The Ui(4) floor keeps a
             // small nonzero progress visible, not lost to rounding.
             bar.Width = Math.Max(Ui(4), (int)(barTrack.Width * Math.Min(100, job.Progress) / 100));
-            Rounded(g, job.Status == "已暂停" ? Color.FromArgb(176, 170, 148) : Color.FromArgb(62, 90, 44), bar, Math.Max(1, Ui(2)));
+            Rounded(g, job.Status == "已暂停" ? Color.FromArgb(176, 170, 148) : Accent, bar, Math.Max(1, Ui(2)));
         }
         // Setting Handled stops the grid from painting its default content over the custom
         // drawing.

@@ -10,20 +10,20 @@ namespace ZalbeTra
     {
         static readonly FieldInfo FormStateEx = typeof(Form).GetField("formStateEx", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly FieldInfo[] ClientSizeFlags = new[] { typeof(Form).GetField("FormStateExWindowBoundsWidthIsClientSize", BindingFlags.Static | BindingFlags.NonPublic), typeof(Form).GetField("FormStateExWindowBoundsHeightIsClientSize", BindingFlags.Static | BindingFlags.NonPublic) };
-        static readonly Color Blue = Color.FromArgb(62, 90, 44), Ink = Color.FromArgb(42, 53, 32), Muted = Color.FromArgb(106, 108, 85), Wash = Color.FromArgb(237, 232, 217), Line = Color.FromArgb(226, 220, 201);
+        static readonly Color Accent = Color.FromArgb(62, 90, 44), Ink = Color.FromArgb(42, 53, 32), Muted = Color.FromArgb(106, 108, 85), Wash = Color.FromArgb(237, 232, 217), Line = Color.FromArgb(226, 220, 201);
         internal static TimeSpan InterfaceReleaseAfter = TimeSpan.FromSeconds(60);
 
-        async void Mini(object s, EventArgs e) { await OperateMini(); }
-        void MoveMini(object s, EventArgs e) {
+        async void MiniActionClicked(object s, EventArgs e) { await OperateMini(); }
+        void MiniNextClicked(object s, EventArgs e) {
             var all = manager.Snapshot();
             // FindIndex gives -1 when miniId is empty or gone, so the view starts at the first
             // task. The modulo wraps the last task back to the first, e.g. index 2 of 3 goes to 0.
             if (all.Count > 0) { miniId = all[(all.FindIndex((Download j) => j.Id == miniId) + 1) % all.Count].Id; UpdateMini(); }
         }
-        void Hide(object s, EventArgs e) { HideToTray(); }
-        void Show(object s, EventArgs e) { RestoreFromTray(); }
-        void Quit(object s, EventArgs e) { this.Quit(); }
-        void ClickTray(object s, EventArgs e) { RestoreFromTray(); }
+        void HideClicked(object s, EventArgs e) { HideToTray(); }
+        void ShowClicked(object s, EventArgs e) { RestoreFromTray(); }
+        void QuitClicked(object s, EventArgs e) { Quit(); }
+        void TrayDoubleClicked(object s, EventArgs e) { RestoreFromTray(); }
         void EscapeDetail(object s, KeyEventArgs e) {
             if (e.KeyCode == Keys.Escape && !string.IsNullOrEmpty(expandedId) && !miniMode) {
                 expandedId = ""; UpdateDetails(); e.Handled = true;

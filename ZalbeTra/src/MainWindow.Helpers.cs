@@ -97,21 +97,21 @@ namespace ZalbeTra
             if (!closeHooked) { closeHooked = true; FormClosed += delegate { if (pluginView != null && !pluginView.IsDisposed) { pluginView.GetType().GetMethod("Send").Invoke(pluginView, new object[] { "{\"type\":\"veldenorClose\"}" }); pluginView.GetType().GetMethod("Dispose").Invoke(pluginView, new object[0]); } }; }
             // The view type is resolved by reflection from an assembly loaded at runtime; when no
             // library path is given, the one beside the application root is used.
-            Type view = Assembly.LoadFrom(library ?? Path.Combine(Util.Root, "MilaLor.dll")).GetType("MilaLor.PluginView", true);
-            pluginView = (Control)Activator.CreateInstance(view);
+            Type viewType = Assembly.LoadFrom(library ?? Path.Combine(Util.Root, "MilaLor.dll")).GetType("MilaLor.PluginView", true);
+            pluginView = (Control)Activator.CreateInstance(viewType);
             pluginView.Dock = DockStyle.Fill;
             // The sender checks IsDisposed on every call, because messages can arrive after the
             // form has torn the view down.
-            sendPlugin = delegate(string json) { if (!pluginView.IsDisposed) view.GetMethod("Send").Invoke(pluginView, new object[] { json }); };
-            view.GetEvent("Message").AddEventHandler(pluginView, new Action<string>(PluginMessage));
-            view.GetEvent("Message").AddEventHandler(pluginView, new Action<string>(HandlePluginMessage));
-            view.GetEvent("FileDropped").AddEventHandler(pluginView, new Action<string>(PluginTorrentDrop));
+            sendPlugin = delegate(string json) { if (!pluginView.IsDisposed) viewType.GetMethod("Send").Invoke(pluginView, new object[] { json }); };
+            viewType.GetEvent("Message").AddEventHandler(pluginView, new Action<string>(PluginMessage));
+            viewType.GetEvent("Message").AddEventHandler(pluginView, new Action<string>(HandlePluginMessage));
+            viewType.GetEvent("FileDropped").AddEventHandler(pluginView, new Action<string>(PluginTorrentDrop));
             // The plugin view covers the form, so the built-in surfaces are hidden rather than
             // removed.
             Controls.Add(pluginView); pluginView.BringToFront(); mainSurface.Visible = miniSurface.Visible = false;
             // Initialize is expected to return a Task; the cast throws if it returns anything
             // else, and that failure goes to LoadPlugin's catch.
-            await (Task)view.GetMethod("Initialize").Invoke(pluginView, new object[] { cache });
+            await (Task)viewType.GetMethod("Initialize").Invoke(pluginView, new object[] { cache });
         }
 
         /// <summary>
@@ -142,7 +142,7 @@ namespace ZalbeTra
 
         sealed class RequestScope { public string command, id; public bool Matches(Download item) { return item.Id == id; } } sealed class PlaylistToken { public string token, request; public CancellationTokenSource cancel; }
         sealed class PlaylistReader { public PlaylistToken playlistToken; public RequestScope editorRequest; public string source; public MainWindow owner;
-            public PlaylistCatalog Read() { return Playlist.Read(owner.manager, source, new Action<ComponentProgress>(Collection), playlistToken.cancel.Token); }
+            public PlaylistCatalog Read() { return Playlist.Read(owner.manager, source, Collection, playlistToken.cancel.Token); }
             /// <summary>
             /// Progress arrives on a worker thread and is marshalled to the UI. It is forwarded
             /// only while this token and cancel source are still the current ones, so updates from

@@ -190,13 +190,11 @@ public partial class MainWindow : Form {
 
     public async Task InitializePlugin(string cache, string library = null) {
         if (closingWindow || IsDisposed) return;
-        var methodArguments = new object[] { cache, library };
         Invoke((Func<bool>)delegate {
             // BuildPluginView is looked up by name as a non-public instance method, so renaming it
             // or changing its parameters fails only at run time. It runs through Invoke on the UI
             // thread.
-            var buildView = GetType().GetMethod("BuildPluginView", BindingFlags.Instance | BindingFlags.NonPublic);
-            return (bool)buildView.Invoke(this, methodArguments);
+            return (bool)GetType().GetMethod("BuildPluginView", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(this, new object[] { cache, library });
         });
     }
 
@@ -241,7 +239,7 @@ public partial class MainWindow : Form {
             new [] { "能否续传", TransferData.ResumeText(job) },
             new [] { "活动连接", active && transfer.Connections >= 0 ? transfer.Connections + " 个" : "—" }
         };
-        var progress = TransferData.Segments(job).Select(delegate (DownloadSegment piece) {
+        var segments = TransferData.Segments(job).Select(delegate (DownloadSegment piece) {
             return new { Percent = piece.Percent, Detail = "区间 " + piece.Number + " · " + TransferData.Bytes(piece.Completed) + " / " + TransferData.Bytes(piece.Length) };
         }).ToArray();
         return new {
@@ -250,7 +248,7 @@ public partial class MainWindow : Form {
             Active = Active(job), IsBt = bt, Media = bt ? "BT" : (job.Kind == "audio" ? "MP3" : job.Kind == "file" ? "文件" : "视频"),
             CanPause = CanPause(job), CanResume = CanResume(job), CanForget = CanForget(job) || CanPause(job) || job.Status == "正在暂停",
             OpenReady = job.Status == "已完成" && !String.IsNullOrEmpty(job.File),
-            NeedsTracks = job.Status == "等待选文件", HasTracks = bt && job.HasMetadata && new [] { "等待选文件", "已暂停", "失败", "已完成" }.Contains(job.Status), Destination = String.IsNullOrEmpty(job.File) ? Util.OutputFolder(job, null) : job.File, Transfer = values.ToArray(), Segments = progress,
+            NeedsTracks = job.Status == "等待选文件", HasTracks = bt && job.HasMetadata && new [] { "等待选文件", "已暂停", "失败", "已完成" }.Contains(job.Status), Destination = String.IsNullOrEmpty(job.File) ? Util.OutputFolder(job, null) : job.File, Transfer = values.ToArray(), Segments = segments,
             ProgressMode = job.Kind == "file" || bt ? "收到分段信息后显示，未知数据不会推算为已完成。" : "当前媒体轨进度；内核暂不提供独立分片的字节进度。",
             Reason = !String.IsNullOrEmpty(job.Error) ? job.Error : (bt ? reason : (job.Kind != "file" && job.Status != "已完成" ? ((String.IsNullOrEmpty(transfer.Scope) ? "视频可能分轨下载" : transfer.Scope) + "；最终大小以合并后的文件为准") : "")),
             Failed = !String.IsNullOrEmpty(job.Error),
@@ -259,20 +257,18 @@ public partial class MainWindow : Form {
     }
 
     object PluginSnapshot() {
-        var all = manager.Snapshot();
         // Snapshot order is reversed, so the page receives the newest tasks first.
-        var rows = all.AsEnumerable().Reverse().Select(PluginJob).ToArray();
-        return new { type="state", version="0.4.108", rows=rows, config=manager.Config, mini=miniMode, maximized=WindowState==FormWindowState.Maximized, miniId=miniId, busy=pluginBusy || batchBusy || closingWindow,
+        var rows = manager.Snapshot().AsEnumerable().Reverse().Select(PluginJob).ToArray();
+        return new { type="state", version=Updater.CurrentVersion, rows=rows, config=manager.Config, mini=miniMode, maximized=WindowState==FormWindowState.Maximized, miniId=miniId, busy=pluginBusy || batchBusy || closingWindow,
             hint = ExtensionHint() };
     }
 
     object ExtensionHint() {
         if (manager.Config.ExtensionHintOff) return null;
         // Preview mode uses a fixed hint instead of checking the real browser.
-        if (preview) return PreviewExtensionHint ? new { Name = "Chrome" } : (object)null;
+        if (preview) return PreviewExtensionHint ? new { Name = "Chrome" } : null;
         if (ExtensionPresence.Present()) return null;
-        string name = ExtensionPresence.Browser();
-        return new { Name = name ?? "Chrome" };
+        return new { Name = ExtensionPresence.Browser() ?? "Chrome" };
     }
 
     void PushPluginState() { if (pluginReady) { PluginSend(PluginSnapshot()); PushThumbs(); } }
@@ -385,7 +381,7 @@ public partial class MainWindow : Form {
             path = Path.GetFullPath(path);
             // Only existing .torrent files up to 4 MiB are taken; any error, including a bad path,
             // is shown as a notice.
-            if (!path.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase) || !File.Exists(path) || new FileInfo(path).Length > 4 * 1024 * 1024)
+            if (!path.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase) || !File.Exists(path) || new FileInfo(path).Length > TorrentInfo.MaxBytes)
                 throw new Exception("请选择不超过 4 MiB 的 .torrent 文件");
             if (PrepareDrop()) PluginEditor(new Dictionary<string, object> { { "url", path }, { "kind", "torrent" } });
         } catch (Exception ex) { PluginNotice(Util.SafeError(ex.Message)); }
@@ -424,15 +420,15 @@ public partial class MainWindow : Form {
             return;
         }
         if (action == "window.resize") {
-            // The requested width is kept between 720 and newInterfaceWidth, then the window is
+            // The requested width is kept between 720 and MaxInterfaceWidth, then the window is
             // centred in the working area.
-            int width=Math.Max(720, Math.Min(newInterfaceWidth, Convert.ToInt32(data["width"])));
+            int width=Math.Max(720, Math.Min(MaxInterfaceWidth, Convert.ToInt32(data["width"])));
             if (WindowState == FormWindowState.Normal) { Width=width; Left=Math.Max(0,(SystemInformation.WorkingArea.Width-Width)/2); }
             else savedWidth=width;
             PushPluginState();
             return;
         }
-        if (action == "ui.close") { EndProgram(); return; }
+        if (action == "ui.close") { Quit(); return; }
         if (action == "ui.minimize") { HideToTray(); return; }
         if (action == "ui.maximize") { SetWindowState(WindowState==FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized); return; }
         if (action == "caption.menu") { ShowCaptionMenu(new Point((int)Number(data["x"]), (int)Number(data["y"]))); return; }
@@ -444,14 +440,13 @@ public partial class MainWindow : Form {
             // Every setting that SaveConfig reads is copied unchanged except Theme, because it takes
             // a whole Settings object; the ones it does not read stay as they are.
             manager.SaveConfig(new Settings { Destination=manager.Config.Destination, Folder=manager.Config.Folder, VideoKind=manager.Config.VideoKind, VideoHeight=manager.Config.VideoHeight, AutoCategorize=manager.Config.AutoCategorize,
-                ProxyMode=VPN.Normalize(manager.Config.ProxyMode), ProxyEndpoint=VPN.Endpoint(manager.Config.ProxyMode), ProxyReviewed=manager.Config.ProxyReviewed, Theme=theme });
+                ProxyMode=ProxyModes.Normalize(manager.Config.ProxyMode), ProxyEndpoint=ProxyModes.Endpoint(manager.Config.ProxyMode), ProxyReviewed=manager.Config.ProxyReviewed, Theme=theme });
             SetTheme(theme); PushPluginState(); return;
         }
         if (action == "mini.enter") { SetMini(true); return; }
         if (action == "mini.exit") { SetMini(false); return; }
         if (action == "browser.choose") {
-            string chosen = BrowserPicker(this, Util.Str(data,"current",""), Util.Str(data,"browser","browser"));
-            PluginSend(new { type = "browser.chosen", choice = chosen });
+            PluginSend(new { type = "browser.chosen", choice = BrowserPicker(this, Util.Str(data,"current",""), Util.Str(data,"browser","browser")) });
             return;
         }
         if (action == "detail.open") { miniId=Util.Str(data,"id",""); SetMini(false); return; }
@@ -472,8 +467,7 @@ public partial class MainWindow : Form {
             playlistSource = url;
             PluginSend(new { type = "editor.status", source = url, playlist = false, state = "checking" });
             try {
-                bool video = MainWindow.VideoLink(new Uri(url));
-                PlaylistCatalog catalog = video ? await Task.Run(() => DownloadService.ProbePlaylist(url, manager.ProxyUrl)) : null;
+                PlaylistCatalog catalog = VideoLink(new Uri(url)) ? await Task.Run(() => DownloadService.ProbePlaylist(url, manager.ProxyUrl)) : null;
                 if (editorToken != token || manager.Config.Folder != editorFolder) return;
                 playlistCatalog = catalog;
                 playlistSource = url;
@@ -523,9 +517,9 @@ public partial class MainWindow : Form {
             return;
         }
         if (action == "editor.browse") {
-            if (Util.Str(data, "target", "") == "input") Inspector.Pick(editorInput, this, null);
-            else if (editorToken.Length > 0) PickEditorFolder(Inspector.Value(editorInput, "destination") ?? manager.Config.Folder);
-            else PickFolder(null);
+            if (Util.Str(data, "target", "") == "input") EditorInput.Pick(editorInput, this, null);
+            else if (editorToken.Length > 0) PickEditorFolder(EditorInput.Value(editorInput, "destination") ?? manager.Config.Folder);
+            else PickDefaultFolder(null);
             return;
         }
         if (action == "editor.destination") {
@@ -534,26 +528,25 @@ public partial class MainWindow : Form {
             PluginSend(new { type = "editor.destination", path = editorFolder });
             return;
         }
-        if (action == "folder.set") { PickFolder(); return; }
+        if (action == "folder.set") { PickDefaultFolder(); return; }
         if (action == "folder.open") { OpenFolder(); return; }
         if (action == "batch.prepare") {
             if (data["ids"] == null) { PluginSend(new { type="batch.actions", ids=new string[0], groups=new Dictionary<string,string[]>(), counts=new Dictionary<string,int>() }); return; }
-            var idValues = (System.Collections.IEnumerable)data["ids"];
             // At most 200 distinct IDs. The extra checks keep the groups apart: pause leaves out
             // tasks that can resume, and forget leaves out tasks that can pause.
-            string[] ids = idValues.Cast<object>().Select(Convert.ToString).Distinct().Take(200).ToArray();
-            string[] resume = manager.Snapshot().Where(j => ids.Contains(j.Id) && CanResume(j)).Select(j => j.Id).ToArray();
-            string[] pause = manager.Snapshot().Where(j => ids.Contains(j.Id) && CanPause(j) && !CanResume(j)).Select(j => j.Id).ToArray();
-            string[] forget = manager.Snapshot().Where(j => ids.Contains(j.Id) && CanForget(j) && !CanPause(j)).Select(j => j.Id).ToArray();
-            string[] relocation = manager.Snapshot().Where(j => ids.Contains(j.Id) && RelocationChanges(j, j.Destination)).Select(j => j.Id).ToArray();
-            var groups = new Dictionary<string,string[]>() { { "resume", resume }, { "pause", pause }, { "forget", forget }, { "relocate", relocation } };
-            var counts = new Dictionary<string,int>() { { "resume", resume.Length }, { "pause", pause.Length }, { "forget", forget.Length }, { "relocate", relocation.Length } };
+            string[] ids = ((System.Collections.IEnumerable)data["ids"]).Cast<object>().Select(Convert.ToString).Distinct().Take(200).ToArray();
+            string[] resumeIds = manager.Snapshot().Where(j => ids.Contains(j.Id) && CanResume(j)).Select(j => j.Id).ToArray();
+            string[] pauseIds = manager.Snapshot().Where(j => ids.Contains(j.Id) && CanPause(j) && !CanResume(j)).Select(j => j.Id).ToArray();
+            string[] forgetIds = manager.Snapshot().Where(j => ids.Contains(j.Id) && CanForget(j) && !CanPause(j)).Select(j => j.Id).ToArray();
+            string[] relocateIds = manager.Snapshot().Where(j => ids.Contains(j.Id) && RelocationChanges(j, j.Destination)).Select(j => j.Id).ToArray();
+            var groups = new Dictionary<string,string[]>() { { "resume", resumeIds }, { "pause", pauseIds }, { "forget", forgetIds }, { "relocate", relocateIds } };
+            var counts = new Dictionary<string,int>() { { "resume", resumeIds.Length }, { "pause", pauseIds.Length }, { "forget", forgetIds.Length }, { "relocate", relocateIds.Length } };
             PluginSend(new { type="batch.actions", ids=ids, groups=groups, counts=counts }); return;
         }
         if (action == "completion.action") {
             PluginCompletionAction(Util.Str(data, "id", ""), data["choice"]); return;
         }
-        if (action == "append.massive") { MassiveDialog(); return; }
+        if (action == "append.massive") { BatchDialog(); return; }
         // The remaining per-task actions are ignored while an editor is open or a batch is
         // running.
         if (editorToken.Length>0||batchBusy) return;
@@ -567,13 +560,13 @@ public partial class MainWindow : Form {
             if(job!=null)PluginSend(new{type="job.actions",id=id,pause=CanPause(job),resume=CanResume(job),forget=CanForget(job) || CanPause(job) || job.Status=="正在暂停",open=File.Exists(job.File),menu=true});
         }
         else if(action=="job.relocate") {
-            // Selected acts on the grid's selection, so the task the page names is selected first.
+            // ForEachSelected acts on the grid's selection, so the task the page names is selected first.
             SelectTask(id);
-            Selected(delegate(Download job){ TorrentForm.Relocate(manager,job.Id,Util.Str(data,"destination",""),false); },RelocationTarget);
+            ForEachSelected(delegate(Download job){ Relocation.Relocate(manager,job.Id,Util.Str(data,"destination",""),false); },CanRelocate);
         }
         else if(action=="job.priority") {
             SelectTask(id);
-            Selected(delegate(Download job){ manager.QueuePriority(job.Id,Util.Bool(data,"high")); },j=>Active(j)||j.Status=="排队中");
+            ForEachSelected(delegate(Download job){ manager.QueuePriority(job.Id,Util.Bool(data,"high")); },j=>Active(j)||j.Status=="排队中");
         }
     }
 
@@ -625,16 +618,16 @@ public partial class MainWindow : Form {
     void ComponentsClicked(object sender, EventArgs e) { ComponentDialog(); }
     void TrayClicked(object sender, EventArgs e) { HideToTray(); }
     void PauseClicked(object sender, EventArgs e) {
-        Selected(delegate (Download job) { manager.Pause(job.Id); }, CanPause);
+        ForEachSelected(delegate (Download job) { manager.Pause(job.Id); }, CanPause);
     }
     void ResumeClicked(object sender, EventArgs e) {
         Download[] jobs = SelectedJobs();
         // A single task waiting for file choice opens the file chooser instead of resuming.
         if (jobs.Length == 1 && jobs[0].Status == "等待选文件") { ChooseBt(jobs[0].Id); return; }
-        Selected(delegate (Download job) { manager.Resume(job.Id); }, CanResume);
+        ForEachSelected(delegate (Download job) { manager.Resume(job.Id); }, CanResume);
     }
     void RemoveClicked(object sender, EventArgs e) {
-        Selected(delegate (Download job) { manager.Forget(job.Id, false); }, CanForget);
+        ForEachSelected(delegate (Download job) { manager.Forget(job.Id, false); }, CanForget);
     }
     void FolderClicked(object sender, EventArgs e) { OpenFolder(); }
     void DetailsClicked(object sender, EventArgs e) {

@@ -35,7 +35,7 @@ namespace ZalbeTra {
         item.Click += delegate { filter = name; RefreshJobs(); };
         navigation[pair[0]] = item; side.Controls.Add(item);
       }
-      side.Controls.Add(new Label { Dock = DockStyle.Top, Height = 72, Text = "Ruxget", ForeColor = Blue, Font = new Font(Font.FontFamily, 15f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0) });
+      side.Controls.Add(new Label { Dock = DockStyle.Top, Height = 72, Text = "Ruxget", ForeColor = Accent, Font = new Font(Font.FontFamily, 15f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0) });
       foreach (var tool in new (string, EventHandler)[] { ("下载设置", SettingsClicked), ("连接浏览器插件", BrowserClicked), ("视频组件", ComponentsClicked) }) {
         Button item = Button(tool.Item1, false);
         item.Dock = DockStyle.Bottom; item.Height = 34; item.BackColor = Wash; item.ForeColor = Muted; item.FlatAppearance.BorderSize = 0; item.TextAlign = ContentAlignment.MiddleLeft;
@@ -102,7 +102,7 @@ namespace ZalbeTra {
       details.Controls.Add(detailLocations); details.Controls.Add(segmentHint); details.Controls.Add(inlineMap); details.Controls.Add(values); details.Controls.Add(detailError); details.Controls.Add(head);
 
       status = new Label { Dock = DockStyle.Fill, ForeColor = Muted, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(16, 0, 0, 0) };
-      defaultFolder = new Label { Dock = DockStyle.Right, Width = 460, ForeColor = Blue, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 16, 0), Cursor = Cursors.Hand };
+      defaultFolder = new Label { Dock = DockStyle.Right, Width = 460, ForeColor = Accent, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 16, 0), Cursor = Cursors.Hand };
       defaultFolder.Click += ChangeFolderClicked;
       segmentTip.SetToolTip(defaultFolder, "点击更改默认保存文件夹");
       var bar = new Panel { Dock = DockStyle.Bottom, Height = 30, BackColor = Wash };
@@ -121,7 +121,7 @@ namespace ZalbeTra {
       var miniTools = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
       Button exitMini = Button("完整窗口", false);
       miniAction = Button("暂停", true); miniNext = Button("下一个", false);
-      exitMini.Click += ExitMiniClicked; miniAction.Click += Mini; miniNext.Click += MoveMini;
+      exitMini.Click += ExitMiniClicked; miniAction.Click += MiniActionClicked; miniNext.Click += MiniNextClicked;
       foreach (Button tool in new[] { exitMini, miniNext, miniAction }) { tool.Size = new Size(tool == exitMini ? 84 : 72, 30); tool.Margin = new Padding(6, 0, 0, 0); miniTools.Controls.Add(tool); }
       miniCount = new Label { Width = 60, Height = 30, ForeColor = Muted, TextAlign = ContentAlignment.MiddleLeft, Margin = Padding.Empty };
       miniTools.Controls.Add(miniCount);
@@ -130,10 +130,10 @@ namespace ZalbeTra {
 
       // Tray menu items 0 and 1 are Show and Quit (UpdateTrayText relies on it).
       tray = new NotifyIcon { Icon = Icon, ContextMenuStrip = new ContextMenuStrip() };
-      tray.ContextMenuStrip.Items.Add("显示 Ruxget", null, Show);
-      tray.ContextMenuStrip.Items.Add("退出 Ruxget", null, Quit);
-      tray.ContextMenuStrip.Items.Add("隐藏窗口", null, Hide);
-      tray.DoubleClick += ClickTray;
+      tray.ContextMenuStrip.Items.Add("显示 Ruxget", null, ShowClicked);
+      tray.ContextMenuStrip.Items.Add("退出 Ruxget", null, QuitClicked);
+      tray.ContextMenuStrip.Items.Add("隐藏窗口", null, HideClicked);
+      tray.DoubleClick += TrayDoubleClicked;
       timer = new System.Windows.Forms.Timer { Interval = 1000 };
 
       grid.CellPainting += PaintCell; grid.SelectionChanged += GridSelectionChanged; grid.CellMouseDoubleClick += GridCellDoubleClick;
@@ -172,7 +172,7 @@ namespace ZalbeTra {
     void Alert(string text) { MessageBox.Show(this, text, "Ruxget", MessageBoxButtons.OK, MessageBoxIcon.Information); }
     bool Yes(string title, string text) { return MessageBox.Show(this, text, title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes; }
     Button Button(string text, bool primary) {
-      return new QuietButton { Text = text, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, BackColor = primary ? Blue : Color.FromArgb(244, 240, 228), ForeColor = primary ? Color.FromArgb(247, 244, 234) : Ink, FlatAppearance = { BorderColor = Line, BorderSize = primary ? 0 : 1 } };
+      return new QuietButton { Text = text, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, BackColor = primary ? Accent : Color.FromArgb(244, 240, 228), ForeColor = primary ? Color.FromArgb(247, 244, 234) : Ink, FlatAppearance = { BorderColor = Line, BorderSize = primary ? 0 : 1 } };
     }
     int Ui(int px) { return (int)Math.Round(px * CurrentAutoScaleDimensions.Width / 96f); }
     static void Rounded(Graphics g, Color fill, Rectangle r, int radius) {
@@ -204,7 +204,7 @@ namespace ZalbeTra {
       return row == null ? null : row.Tag as Download;
     }
     Download[] SelectedJobs() { return grid.SelectedRows.Cast<DataGridViewRow>().Select(r => r.Tag as Download).Where(j => j != null).ToArray(); }
-    void Selected(Action<Download> act, Func<Download, bool> accept) {
+    void ForEachSelected(Action<Download> act, Func<Download, bool> accept) {
       try { foreach (Download job in SelectedJobs().Where(accept)) act(job); }
       catch (Exception ex) { Alert(ex.Message); }
       RefreshJobs();
@@ -344,7 +344,7 @@ namespace ZalbeTra {
       window.Show(this);
     }
     void ChooseBt(string id) {
-      try { using (var files = new TorrentSelectionWindow(manager, id)) files.ShowDialog(this); }
+      try { using (var chooser = new TorrentSelectionWindow(manager, id)) chooser.ShowDialog(this); }
       catch (Exception ex) { Alert(ex.Message); }
       RefreshJobs();
     }
@@ -380,7 +380,7 @@ namespace ZalbeTra {
       Activate();
     }
 
-    void PickFolder(string start = null) {
+    void PickDefaultFolder(string start = null) {
       string folder = PickFolder(this, start ?? manager.Config.Folder);
       if (folder == null) return;
       try { SetDefaultFolder(folder); }
@@ -397,7 +397,7 @@ namespace ZalbeTra {
     }
 
     // The wait cursor shows while a batch add holds the UI thread.
-    void BeginBatch(bool busy) { batchBusy = true; UseWaitCursor = busy; UpdateButtons(); grid.Invalidate(); }
+    void BeginBatch(bool waitCursor) { batchBusy = true; UseWaitCursor = waitCursor; UpdateButtons(); grid.Invalidate(); }
     void EndBatch() { batchBusy = false; UseWaitCursor = false; UpdateButtons(); grid.Invalidate(); }
     void ForgetWhenPaused(string id, bool deleteFiles) {
       Download job = JobById(id);

@@ -109,16 +109,16 @@ namespace ZalbeTra
         {
             try
             {
-                int mainWindowBackdrop = 3;
+                int transientBackdrop = 3;
                 // If the system backdrop attribute is refused, glass extension is skipped entirely
                 // and GlassBackdropEnabled keeps its previous value.
-                if (DwmSetWindowAttribute(this.Handle, 38, ref mainWindowBackdrop, 4) != 0) return;
+                if (DwmSetWindowAttribute(this.Handle, 38, ref transientBackdrop, 4) != 0) return;
 
                 // Margins of -1 extend the frame across the whole client area.
                 var margins = new GlassMargins { Left = -1, Right = -1, Top = -1, Bottom = -1 };
                 GlassBackdropEnabled = DwmExtendFrameIntoClientArea(this.Handle, ref margins) == 0;
-                int noBorder = -1;
-                DwmSetWindowAttribute(this.Handle, 35, ref noBorder, 4);
+                int defaultCaption = -1;
+                DwmSetWindowAttribute(this.Handle, 35, ref defaultCaption, 4);
             }
             catch (DllNotFoundException) { }
             catch (EntryPointNotFoundException) { }
@@ -218,10 +218,10 @@ namespace ZalbeTra
             ApplyLightFrame(this);
             if (resizeFrameEnabled)
             {
-                int opaque = -2;
+                int noOutline = -2;
                 // Setting the border color to -2 removes the native outline; the flag records
                 // whether that call succeeded.
-                NativeOutlineSuppressed = DwmSetWindowAttribute(this.Handle, 34, ref opaque, 4) == 0;
+                NativeOutlineSuppressed = DwmSetWindowAttribute(this.Handle, 34, ref noOutline, 4) == 0;
             }
             ApplyGlassBackdrop();
         }
@@ -366,10 +366,10 @@ namespace ZalbeTra
             // below 1.
             double scale = rememberedLayout.Dpi > 0 ? CurrentAutoScaleDimensions.Width / rememberedLayout.Dpi : 1d;
             Size area = Screen.PrimaryScreen.WorkingArea.Size;
-            Size window = SizeFromClientSize(Size.Empty);
+            Size frame = SizeFromClientSize(Size.Empty);
             ClientSize = new Size(
-                Math.Min(Math.Max(1, area.Width - window.Width), (int)Math.Round(rememberedLayout.Width * scale)),
-                Math.Min(Math.Max(1, area.Height - window.Height), (int)Math.Round(rememberedLayout.Height * scale)));
+                Math.Min(Math.Max(1, area.Width - frame.Width), (int)Math.Round(rememberedLayout.Width * scale)),
+                Math.Min(Math.Max(1, area.Height - frame.Height), (int)Math.Round(rememberedLayout.Height * scale)));
             if (rememberedLayout.Dpi > 0) AutoScaleDimensions = CurrentAutoScaleDimensions;
             lastNormalClient = ClientSize;
             restoredClientRequest = ClientSize;

@@ -6,7 +6,7 @@ namespace ZalbeTra {
 /// <summary>
 /// The editor's input as the web page left it: the link or file, its kind, height and folder.
 /// </summary>
-static class Inspector {
+static class EditorInput {
   // A null input (an editor opened without one) has no values.
   public static string Value(IDictionary<string,object> input,string key){return input==null?null:Util.Str(input,key);}
   /// <summary>
@@ -23,7 +23,7 @@ static class Inspector {
     }
   }
 }
-static class TorrentForm {
+static class Relocation {
   // The manager moves the task's files and keeps the new folder.
   public static void Relocate(Manager m,string id,string destination,bool b){m.Relocate(id,destination);}
 }
@@ -34,7 +34,7 @@ static class Theme {
 /// Proxy modes: "system" follows the system proxy, "direct" uses none, "manual" uses the
 /// settings' own proxy.
 /// </summary>
-static class VPN {
+static class ProxyModes {
   public static string Normalize(string mode){return mode=="direct"||mode=="manual"?mode:"system";}
   /// <summary>
   /// System and direct have no endpoint of their own; a manual one is the proxy saved in
