@@ -20,8 +20,8 @@ public partial class MainWindow : Form {
             if (job.Status == "等待选文件") taskMenu.Items.Add("选择 BT 文件", null, (s, e) => ChooseBt(job.Id));
         }
         if (selected.Any(CanPause)) {
-            // ForEachSelected applies the action only to selected jobs that pass the predicate, so a
-            // mixed selection pauses just the pausable ones. Items are disabled while a batch add
+            // ForEachSelected applies the action only to selected jobs that pass the predicate, so
+            // a mixed selection pauses just the pausable ones. Items are disabled while a batch add
             // is running.
             var pauseItem = taskMenu.Items.Add("暂停\u3000Space", null, (s, e) => ForEachSelected(j => manager.Pause(j.Id), CanPause));
             pauseItem.Enabled = !batchBusy;

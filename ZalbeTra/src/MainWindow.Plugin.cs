@@ -560,7 +560,8 @@ public partial class MainWindow : Form {
             if(job!=null)PluginSend(new{type="job.actions",id=id,pause=CanPause(job),resume=CanResume(job),forget=CanForget(job) || CanPause(job) || job.Status=="正在暂停",open=File.Exists(job.File),menu=true});
         }
         else if(action=="job.relocate") {
-            // ForEachSelected acts on the grid's selection, so the task the page names is selected first.
+            // ForEachSelected acts on the grid's selection, so the task the page names is selected
+            // first.
             SelectTask(id);
             ForEachSelected(delegate(Download job){ Relocation.Relocate(manager,job.Id,Util.Str(data,"destination",""),false); },CanRelocate);
         }

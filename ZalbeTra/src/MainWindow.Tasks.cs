@@ -406,8 +406,8 @@ namespace ZalbeTra {
     }
 
     /// <summary>
-    /// Only the fields that DialogStart (MainWindow.Helpers.cs) reads: nothing creates this class, as
-    /// NewDownload (MainWindow.Dialogs.cs) is the new-download dialog.
+    /// Only the fields that DialogStart (MainWindow.Helpers.cs) reads: nothing creates this class,
+    /// as NewDownload (MainWindow.Dialogs.cs) is the new-download dialog.
     /// </summary>
     sealed partial class AddDialog {
       readonly Button start;
