@@ -192,7 +192,8 @@ namespace ZalbeTra {
       if (batchBusy) return;
       try { if (CanResume(job)) manager.Resume(id); else manager.Pause(id); }
       catch (Exception ex) { Alert(ex.Message); }
-      RefreshJobs();
+      // The task may leave the view while the grid is still in its click: refresh once it is done.
+      BeginInvoke(new Action(RefreshJobs));
     }
     void ShowTaskMenu(string id, Point at) {
       if (!SelectedJobs().Any(j => j.Id == id)) SelectTask(id);

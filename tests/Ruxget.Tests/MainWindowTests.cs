@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -114,6 +115,23 @@ public class MainWindowTests {
                 Assert.Null(start.Job(Paused.Id));
                 Assert.Equal(new[] { "failed.mp4", "done.iso" }, start.Rows());
                 Assert.NotNull(start.Job(Done.Id));
+            }
+        });
+    }
+
+    [Fact]
+    public void RowButtonWhoseTaskLeavesTheViewLetsTheGridFinishItsClick() {
+        Sta(() => {
+            using (var start = new Start(Done, Paused, Failed)) {
+                start.Get<System.Collections.Generic.Dictionary<string, Button>>("navigation")["paused"].PerformClick();
+                Assert.Equal(new[] { "failed.mp4", "paused.zip" }, start.Rows());
+                // 继续 on the second row, through the grid's own click handling.
+                var grid = start.Get<DataGridView>("grid");
+                Rectangle button = (Rectangle)typeof(MainWindow).GetMethod("RowActionBounds", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(start.Window, new object[] { grid.GetCellDisplayRectangle(0, 1, false) });
+                typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.Left, 1, button.X + 5, button.Y + 5, 0) });
+                Application.DoEvents();
+                Assert.Equal("等待下载", start.Job(Paused.Id).Status);
+                Assert.Equal(new[] { "failed.mp4" }, start.Rows());
             }
         });
     }
